@@ -1,0 +1,259 @@
+// Stand-in for the Unity engine's 2D physics (no simulation: bodies move by their velocity, overlap
+// is by distance), audio (clips from WAV headers, playback printed) and local file requests.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum RigidbodyType2D { Dynamic, Kinematic, Static }
+    public enum RigidbodyInterpolation2D { None, Interpolate, Extrapolate }
+    public enum ForceMode2D { Force, Impulse }
+
+    public class Rigidbody2D : Component
+    {
+        public Vector2 velocity { get; set; }
+        public float angularVelocity { get; set; }
+        public float gravityScale { get; set; } = 1f;
+        public float drag { get; set; }
+        public float mass { get; set; } = 1f;
+        public bool simulated { get; set; } = true;
+        public bool freezeRotation { get; set; }
+        public RigidbodyType2D bodyType { get; set; }
+        public RigidbodyInterpolation2D interpolation { get; set; }
+        public bool isKinematic { get => bodyType == RigidbodyType2D.Kinematic; set => bodyType = value ? RigidbodyType2D.Kinematic : RigidbodyType2D.Dynamic; }
+        public Vector2 position { get => transform.position; set => transform.position = new Vector3(value.x, value.y, transform.position.z); }
+
+        public void AddForce(Vector2 force, ForceMode2D mode = ForceMode2D.Force) => velocity += force / Math.Max(mass, 1e-4f);
+        public void MovePosition(Vector2 p) => position = p;
+    }
+
+    public class Collider2D : Behaviour
+    {
+        public bool isTrigger { get; set; }
+        public Vector2 offset { get; set; }
+        public Rigidbody2D attachedRigidbody => GetComponentInParent<Rigidbody2D>();
+    }
+
+    public class BoxCollider2D : Collider2D
+    {
+        public Vector2 size { get; set; } = Vector2.one;
+    }
+
+    public class CircleCollider2D : Collider2D
+    {
+        public float radius { get; set; } = 0.5f;
+    }
+
+    public struct RaycastHit2D
+    {
+        public Collider2D collider { get; internal set; }
+        public Vector2 point { get; internal set; }
+        public Transform transform => collider?.transform;
+        public static implicit operator bool(RaycastHit2D hit) => hit.collider != null;
+    }
+
+    public static class Physics2D
+    {
+        // Pairs whose collisions are ignored, kept so a test can read them back.
+        static readonly HashSet<(int, int)> _ignored = new HashSet<(int, int)>();
+
+        public static void IgnoreCollision(Collider2D collider1, Collider2D collider2, bool ignore = true)
+        {
+            var key = Key(collider1, collider2);
+            if (ignore) _ignored.Add(key); else _ignored.Remove(key);
+        }
+
+        public static bool GetIgnoreCollision(Collider2D collider1, Collider2D collider2) => _ignored.Contains(Key(collider1, collider2));
+
+        static (int, int) Key(Collider2D a, Collider2D b)
+        {
+            int x = a.GetInstanceID(), y = b.GetInstanceID();
+            return x < y ? (x, y) : (y, x);
+        }
+
+        public static Collider2D[] OverlapCircleAll(Vector2 point, float radius) => OverlapCircleAll(point, radius, ~0);
+
+        // By distance to each active collider's object: there are no shapes here.
+        public static Collider2D[] OverlapCircleAll(Vector2 point, float radius, int layerMask)
+            => Object.FindObjectsOfType<Collider2D>()
+                .Where(c => c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0
+                    && Vector2.Distance(point, c.transform.position) <= radius)
+                .ToArray();
+
+        // Level geometry does not exist here, so a line never hits.
+        public static RaycastHit2D Linecast(Vector2 start, Vector2 end) => default;
+        public static RaycastHit2D Linecast(Vector2 start, Vector2 end, int layerMask) => default;
+    }
+
+    public enum AudioType { UNKNOWN = 0, MPEG = 13, OGGVORBIS = 14, WAV = 20 }
+    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+
+    public class AudioClip : Object
+    {
+        public float length { get; private set; }
+        public int frequency { get; private set; }
+        public int channels { get; private set; }
+
+        // Name and length come from the file: the RIFF header's format and data chunks.
+        internal static AudioClip FromWav(string path)
+        {
+            byte[] d = File.ReadAllBytes(path);
+            if (d.Length < 12 || System.Text.Encoding.ASCII.GetString(d, 0, 4) != "RIFF") return null;
+            int channels = 1, rate = 44100, bits = 16, dataLen = 0;
+            for (int at = 12; at + 8 <= d.Length;)
+            {
+                string id = System.Text.Encoding.ASCII.GetString(d, at, 4);
+                int size = BitConverter.ToInt32(d, at + 4);
+                if (id == "fmt ")
+                {
+                    channels = BitConverter.ToInt16(d, at + 10);
+                    rate = BitConverter.ToInt32(d, at + 12);
+                    bits = BitConverter.ToInt16(d, at + 22);
+                }
+                else if (id == "data") dataLen = Math.Min(size, d.Length - at - 8);
+                at += 8 + size + (size & 1);
+            }
+            int bytesPerSecond = rate * channels * Math.Max(1, bits / 8);
+            return new AudioClip
+            {
+                name = Path.GetFileNameWithoutExtension(path),
+                frequency = rate,
+                channels = channels,
+                length = bytesPerSecond > 0 ? (float)dataLen / bytesPerSecond : 0f,
+            };
+        }
+    }
+
+    public class AudioSource : Behaviour
+    {
+        public AudioClip clip { get; set; }
+        public bool playOnAwake { get; set; } = true;
+        public bool ignoreListenerPause { get; set; }
+        public bool loop { get; set; }
+        public float volume { get; set; } = 1f;
+        public float pitch { get; set; } = 1f;
+        public float dopplerLevel { get; set; } = 1f;
+        public float spatialBlend { get; set; }
+        public float minDistance { get; set; } = 1f;
+        public float maxDistance { get; set; } = 500f;
+        public AudioRolloffMode rolloffMode { get; set; }
+        public bool isPlaying { get; private set; }
+
+        // Nothing is heard here, so what plays is printed.
+        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
+        public void PlayOneShot(AudioClip clip, float volumeScale)
+        {
+            if (clip != null) Console.WriteLine($"[Audio] {clip.name} {clip.length:F2}s");
+        }
+
+        public void Play()
+        {
+            isPlaying = clip != null;
+            PlayOneShot(clip);
+        }
+
+        public void Stop() => isPlaying = false;
+    }
+
+    // Reads local file:// paths at once.
+    public class WWW : IDisposable
+    {
+        readonly string _path;
+
+        public WWW(string url)
+        {
+            this.url = url;
+            _path = url.StartsWith("file://") ? url.Substring("file://".Length) : url;
+            if (!File.Exists(_path)) error = "Cannot read file: " + _path;
+        }
+
+        public string url { get; }
+        public bool isDone => true;
+        public string error { get; }
+        public byte[] bytes => error == null ? File.ReadAllBytes(_path) : new byte[0];
+
+        // A PNG gives a texture of its header's size.
+        public Texture2D texture
+        {
+            get
+            {
+                var tex = new Texture2D(2, 2);
+                if (error == null) tex.LoadImage(bytes);
+                return tex;
+            }
+        }
+
+        public void Dispose() { }
+    }
+}
+
+namespace UnityEngine.Networking
+{
+    public class UnityWebRequestAsyncOperation : AsyncOperation
+    {
+        public UnityWebRequest webRequest { get; internal set; }
+    }
+
+    public class DownloadHandler
+    {
+        internal AudioClip Clip;
+    }
+
+    public class DownloadHandlerAudioClip : DownloadHandler
+    {
+        public AudioClip audioClip => Clip;
+        public static AudioClip GetContent(UnityWebRequest www) => www.downloadHandler?.Clip;
+    }
+
+    // Reads local file:// paths when sent, and is done at once.
+    public class UnityWebRequest : IDisposable
+    {
+        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+
+        readonly AudioType _audioType;
+
+        internal UnityWebRequest(string url, AudioType audioType)
+        {
+            this.url = url;
+            _audioType = audioType;
+            downloadHandler = new DownloadHandlerAudioClip();
+        }
+
+        public string url { get; }
+        public DownloadHandler downloadHandler { get; }
+        public string error { get; private set; }
+        public bool isDone { get; private set; }
+        public bool isNetworkError => error != null;
+        public bool isHttpError => false;
+        public Result result => isDone ? (error == null ? Result.Success : Result.ConnectionError) : Result.InProgress;
+
+        public UnityWebRequestAsyncOperation SendWebRequest()
+        {
+            string path = url.StartsWith("file://") ? url.Substring("file://".Length) : url;
+            try
+            {
+                if (!File.Exists(path)) error = "Cannot connect to destination host";
+                else if (_audioType == AudioType.WAV || path.EndsWith(".wav", StringComparison.OrdinalIgnoreCase))
+                    downloadHandler.Clip = AudioClip.FromWav(path) ?? throw new InvalidDataException("not a WAV file");
+                else error = "Unsupported audio format";
+            }
+            catch (Exception e) { error = e.Message; }
+            isDone = true;
+            return new UnityWebRequestAsyncOperation { webRequest = this, isDone = true };
+        }
+
+        public void Dispose() { }
+    }
+
+    public static class UnityWebRequestMultimedia
+    {
+        public static UnityWebRequest GetAudioClip(string uri, AudioType audioType) => new UnityWebRequest(uri, audioType);
+    }
+}
+
+namespace UnityEngine.Audio
+{
+    public class AudioMixerGroup : Object { }
+}
