@@ -266,8 +266,13 @@ static class Program
         PlayerData pd = _hero.playerData;
         int shown = _hero.GetComponentsInChildren<Renderer>(true).Count(r => r.enabled);
         Color tint = Gameplay.LifebloodTintColour;
+        // Enemies the hero's body passes through, as a phase dash leaves them.
+        var body = _hero.GetComponent<Collider2D>();
+        string ignoring = string.Join(",", Object.FindObjectsOfType<HealthManager>()
+            .Where(e => e.GetComponentsInChildren<Collider2D>(true).Any(c => Physics2D.GetIgnoreCollision(body, c)))
+            .Select(e => e.name));
         Console.WriteLine($"[Host] status scene={SceneManager.GetActiveScene().name} pos=({p.x:F2}, {p.y:F2}) facing={(_hero.cState.facingRight ? "right" : "left")} " +
             $"health={pd.health} silk={pd.silk} blue={pd.healthBlue} invincible={_hero.invincible} renderers={shown}/{_hero.GetComponentsInChildren<Renderer>(true).Length} " +
-            $"tint=({tint.r:F2}, {tint.g:F2}, {tint.b:F2}, {tint.a:F2})");
+            $"tint=({tint.r:F2}, {tint.g:F2}, {tint.b:F2}, {tint.a:F2}) ignoring={(ignoring.Length > 0 ? ignoring : "none")}");
     }
 }
