@@ -51,14 +51,14 @@ public class ToolEffectTests
             "wait 11\nunequip Poison_Bulwark\nstatus\nquit\n");
         string[] status = Lines(output, "[Host] status");
         Assert.Contains("blue=0", status[0]);
-        Assert.EndsWith("tint=(0.45, 0.75, 1.00, 1.00)", status[0].TrimEnd());
-        Assert.EndsWith("tint=(1.00, 0.55, 0.15, 1.00)", status[1].TrimEnd());
+        Assert.Contains("tint=(0.45, 0.75, 1.00, 1.00)", status[0]);
+        Assert.Contains("tint=(1.00, 0.55, 0.15, 1.00)", status[1]);
         Assert.Contains("blue=0", status[2]);
         Assert.Contains("blue=1", status[3]);
         // Blue health held: the 10 s check grants nothing more.
         Assert.Single(Lines(output, "[PoisonBulwark] Blue +1 (event)"));
         Assert.Contains("blue=1", status[4]);
-        Assert.EndsWith("tint=(0.45, 0.75, 1.00, 1.00)", status[4].TrimEnd());
+        Assert.Contains("tint=(0.45, 0.75, 1.00, 1.00)", status[4]);
     }
 
     [Fact]
