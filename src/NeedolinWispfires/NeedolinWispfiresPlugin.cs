@@ -293,7 +293,7 @@ namespace NeedolinWispfires
                 _isPlaying = playing;
                 // An unequipped tool always stops spawning, whatever the play state.
                 if (!_isEquipped()) { StopSpawn(); return; }
-                if (playing) StartSpawn(); else StopSpawn();
+                if (playing) { _isPaused = false; StartSpawn(); } else StopSpawn();
             }
 
             /// <summary>

@@ -256,7 +256,9 @@ static class Program
             Vector3 p = go.transform.position, s = go.transform.lossyScale;
             var sr = go.GetComponent<SpriteRenderer>();
             string colour = sr ? $" colour=({sr.color.r:F2}, {sr.color.g:F2}, {sr.color.b:F2}, {sr.color.a:F2})" : "";
-            Console.WriteLine($"[Host] object {go.name} pos=({p.x:F2}, {p.y:F2}) scale=({s.x:F2}, {s.y:F2}) active={go.activeInHierarchy}{colour}");
+            var ps = go.GetComponent<ParticleSystem>();
+            string particles = ps ? $" playing={ps.isPlaying}" : "";
+            Console.WriteLine($"[Host] object {go.name} pos=({p.x:F2}, {p.y:F2}) scale=({s.x:F2}, {s.y:F2}) active={go.activeInHierarchy}{colour}{particles}");
         }
     }
 
