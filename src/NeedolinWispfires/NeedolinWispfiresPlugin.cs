@@ -284,7 +284,8 @@ namespace NeedolinWispfires
             private void OnDestroy() { SceneManager.sceneLoaded -= OnSceneLoaded; }
 
             /// <summary>
-            /// Any scene load pauses spawning. The routine waits frame by frame while paused.
+            /// Any scene load pauses spawning until the Needolin next starts playing. The routine
+            /// waits frame by frame while paused.
             /// </summary>
             private void OnSceneLoaded(Scene s, LoadSceneMode m) { _isPaused = true; }
 
