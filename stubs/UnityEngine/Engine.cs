@@ -19,9 +19,9 @@ namespace UnityEngine
         static readonly HashSet<Component> _awake = new HashSet<Component>();
         static readonly HashSet<Component> _started = new HashSet<Component>();
         static readonly List<Coroutine> _coroutines = new List<Coroutine>();
-        static readonly List<(MonoBehaviour owner, string method, float at, float repeat)> _invokes = new List<(MonoBehaviour, string, float, float)>();
+        static readonly List<(MonoBehaviour owner, string method, float at)> _invokes = new List<(MonoBehaviour, string, float)>();
         static readonly List<(Object obj, float at)> _destroyQueue = new List<(Object, float)>();
-        static readonly Dictionary<(Type, string, int), MethodInfo> _methods = new Dictionary<(Type, string, int), MethodInfo>();
+        static readonly Dictionary<(Type, string), MethodInfo> _methods = new Dictionary<(Type, string), MethodInfo>();
 
         internal static bool Awakened(Component c) => _awake.Contains(c);
 
@@ -59,29 +59,29 @@ namespace UnityEngine
                 else if (_awake.Contains(c))
                 {
                     if (c is Behaviour b && b._enabled) Send(c, "OnDisable");
-                    StopCoroutines(c as MonoBehaviour, null);
+                    StopCoroutines(c as MonoBehaviour);
                 }
             }
             foreach (Transform child in go.transform._children.ToArray())
                 if (child.gameObject.activeSelf) HierarchyActiveChanged(child.gameObject, active);
         }
 
-        internal static MethodInfo FindMethod(Type type, string name, int argCount = 0)
+        static MethodInfo FindMethod(Type type, string name)
         {
-            var key = (type, name, argCount);
+            var key = (type, name);
             if (_methods.TryGetValue(key, out MethodInfo mi)) return mi;
             for (Type t = type; t != null && mi == null; t = t.BaseType)
                 mi = t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
-                    .FirstOrDefault(m => m.Name == name && m.GetParameters().Length == argCount);
+                    .FirstOrDefault(m => m.Name == name && m.GetParameters().Length == 0);
             return _methods[key] = mi;
         }
 
         // Calls a message method through reflection, so a Harmony patch on it runs too.
-        internal static void Send(Component c, string message, params object[] args)
+        internal static void Send(Component c, string message)
         {
-            MethodInfo mi = FindMethod(c.GetType(), message, args.Length);
+            MethodInfo mi = FindMethod(c.GetType(), message);
             if (mi == null) return;
-            try { mi.Invoke(c, args); }
+            try { mi.Invoke(c, null); }
             catch (TargetInvocationException e) { LogException(e.InnerException ?? e); }
         }
 
@@ -124,11 +124,11 @@ namespace UnityEngine
             return co;
         }
 
-        internal static void StopCoroutines(MonoBehaviour owner, IEnumerator routine)
+        static void StopCoroutines(MonoBehaviour owner)
         {
             if (owner == null) return;
             foreach (Coroutine co in _coroutines)
-                if (ReferenceEquals(co.Owner, owner) && (routine == null || co.Frames.Contains(routine))) co.Stopped = true;
+                if (ReferenceEquals(co.Owner, owner)) co.Stopped = true;
         }
 
         static void RunCoroutines()
@@ -190,14 +190,8 @@ namespace UnityEngine
 
         // ---- Invoke ----
 
-        internal static void AddInvoke(MonoBehaviour owner, string method, float delay, float repeat)
-            => _invokes.Add((owner, method, Time.time + delay, repeat));
-
-        internal static void CancelInvoke(MonoBehaviour owner, string method)
-            => _invokes.RemoveAll(i => ReferenceEquals(i.owner, owner) && (method == null || i.method == method));
-
-        internal static bool IsInvoking(MonoBehaviour owner, string method)
-            => _invokes.Any(i => ReferenceEquals(i.owner, owner) && i.method == method);
+        internal static void AddInvoke(MonoBehaviour owner, string method, float delay)
+            => _invokes.Add((owner, method, Time.time + delay));
 
         // Runs even on a disabled component, as the engine does.
         static void RunInvokes()
@@ -207,7 +201,6 @@ namespace UnityEngine
                 if (!inv.owner) { _invokes.Remove(inv); continue; }
                 if (Time.time < inv.at) continue;
                 _invokes.Remove(inv);
-                if (inv.repeat > 0f) _invokes.Add((inv.owner, inv.method, inv.at + inv.repeat, inv.repeat));
                 Send(inv.owner, inv.method);
             }
         }

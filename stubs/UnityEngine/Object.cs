@@ -9,8 +9,6 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideAndDontSave = 61, DontSave = 52 }
-
 #pragma warning disable CS0660, CS0661 // equality stays by reference, as collections need
     public class Object
     {
@@ -29,7 +27,6 @@ namespace UnityEngine
         }
 
         public virtual string name { get => _name; set => _name = value ?? ""; }
-        public HideFlags hideFlags { get; set; }
 
         public int GetInstanceID() => _id;
         public override string ToString() => $"{name} ({GetType().FullName})";
@@ -56,11 +53,6 @@ namespace UnityEngine
             Engine.QueueDestroy(obj, t);
         }
 
-        public static void DestroyImmediate(Object obj)
-        {
-            if (Alive(obj)) Engine.DestroyNow(obj);
-        }
-
         public static void DontDestroyOnLoad(Object target)
         {
             GameObject go = target as GameObject ?? (target as Component)?.gameObject;
@@ -72,14 +64,6 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
             => (T)Instantiate((Object)original, position, rotation);
-
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
-        {
-            T copy = Instantiate(original);
-            GameObject go = copy as GameObject ?? (copy as Component)?.gameObject;
-            go?.transform.SetParent(parent, false);
-            return copy;
-        }
 
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation)
         {
@@ -164,9 +148,6 @@ namespace UnityEngine
         public int layer { get; set; }
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && !_destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public bool isStatic { get; set; }
-
-        public bool CompareTag(string t) => tag == t;
 
         internal void SetSceneRecursive(Scene s)
         {
@@ -196,13 +177,11 @@ namespace UnityEngine
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type type) => _components.FirstOrDefault(c => type.IsInstanceOfType(c) && c);
         public Component GetComponent(string type) => _components.FirstOrDefault(c => c.GetType().Name == type && c);
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => _components.Where(c => c is T && c).Cast<T>().ToArray();
         public Component[] GetComponents(Type type) => _components.Where(c => type.IsInstanceOfType(c) && c).ToArray();
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
-        public Component GetComponentInChildren(Type type) => GetComponentsInChildren(type, false).FirstOrDefault();
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => GetComponentsInChildren(typeof(T), includeInactive).Cast<T>().ToArray();
 
@@ -232,36 +211,18 @@ namespace UnityEngine
             return found.ToArray();
         }
 
-        public void SendMessage(string methodName, object value = null)
-        {
-            foreach (Component c in _components.ToArray())
-                Engine.Send(c, methodName, value == null ? Array.Empty<object>() : new[] { value });
-        }
-
         // Active game objects in loaded scenes only.
         public static GameObject Find(string name)
-            => Engine.SceneObjects().FirstOrDefault(g => g.activeInHierarchy && (g.name == name || PathMatches(g, name)));
-
-        static bool PathMatches(GameObject g, string path)
-        {
-            if (!path.Contains('/')) return false;
-            string p = g.name;
-            for (Transform t = g.transform.parent; t != null; t = t.parent) p = t.name + "/" + p;
-            return p == path.TrimStart('/') || p.EndsWith("/" + path);
-        }
+            => Engine.SceneObjects().FirstOrDefault(g => g.activeInHierarchy && g.name == name);
 
         public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
 
         public static GameObject FindGameObjectWithTag(string tag)
             => Engine.SceneObjects().FirstOrDefault(g => g.activeInHierarchy && g.tag == tag);
 
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-            => Engine.SceneObjects().Where(g => g.activeInHierarchy && g.tag == tag).ToArray();
-
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
-            go.AddComponent<MeshFilter>();
             go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
             return go;
         }
@@ -276,11 +237,9 @@ namespace UnityEngine
         public override string name { get => _gameObject?.name ?? ""; set { if (_gameObject != null) _gameObject.name = value; } }
         public string tag { get => _gameObject.tag; set => _gameObject.tag = value; }
 
-        public bool CompareTag(string t) => _gameObject.tag == t;
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => _gameObject.GetComponent(type);
         public Component GetComponent(string type) => _gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => _gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => _gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() => _gameObject.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => _gameObject.GetComponentInChildren<T>(includeInactive);
@@ -290,7 +249,6 @@ namespace UnityEngine
         public T GetComponentInParent<T>() => _gameObject.GetComponentInParent<T>();
         public T[] GetComponentsInParent<T>() => _gameObject.GetComponentsInParent<T>();
         public T[] GetComponentsInParent<T>(bool includeInactive) => _gameObject.GetComponentsInParent<T>(includeInactive);
-        public void SendMessage(string methodName, object value = null) => _gameObject.SendMessage(methodName, value);
     }
 
     public class Behaviour : Component
@@ -320,23 +278,12 @@ namespace UnityEngine
             return Engine.StartCoroutine(this, routine);
         }
 
-        public Coroutine StartCoroutine(string methodName)
-            => StartCoroutine((IEnumerator)Engine.FindMethod(GetType(), methodName).Invoke(this, null));
-
         public void StopCoroutine(Coroutine routine) { if (routine != null) routine.Stopped = true; }
-        public void StopCoroutine(IEnumerator routine) => Engine.StopCoroutines(this, routine);
-        public void StopAllCoroutines() => Engine.StopCoroutines(this, null);
 
-        public void Invoke(string methodName, float time) => Engine.AddInvoke(this, methodName, time, -1f);
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => Engine.AddInvoke(this, methodName, time, repeatRate);
-        public void CancelInvoke() => Engine.CancelInvoke(this, null);
-        public void CancelInvoke(string methodName) => Engine.CancelInvoke(this, methodName);
-        public bool IsInvoking(string methodName) => Engine.IsInvoking(this, methodName);
-
-        public static void print(object message) => Debug.Log(message);
+        public void Invoke(string methodName, float time) => Engine.AddInvoke(this, methodName, time);
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal readonly List<Transform> _children = new List<Transform>();
         Transform _parent;
@@ -351,10 +298,6 @@ namespace UnityEngine
         }
 
         public Transform root => _parent == null ? this : _parent.root;
-        public int childCount => _children.Count;
-        public Transform GetChild(int index) => _children[index];
-        public IEnumerator GetEnumerator() => _children.ToList().GetEnumerator();
-
         public Transform Find(string n)
         {
             Transform t = this;
@@ -390,9 +333,6 @@ namespace UnityEngine
 
         static float Div(float a, float b) => b == 0f ? a : a / b;
 
-        public void SetAsFirstSibling() { }
-        public void SetAsLastSibling() { }
-
         public Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
         public Quaternion localRotation { get => _localRotation; set => _localRotation = value; }
         public Vector3 localScale { get => _localScale; set => _localScale = value; }
@@ -412,7 +352,6 @@ namespace UnityEngine
         }
 
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => _localRotation.eulerAngles; set => _localRotation = Quaternion.Euler(value); }
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
 
@@ -423,9 +362,6 @@ namespace UnityEngine
             Vector3 d = Inverse(rotation) * (p - position), s = lossyScale;
             return new Vector3(Div(d.x, s.x), Div(d.y, s.y), Div(d.z, s.z));
         }
-
-        public void Translate(Vector3 d) => position += d;
-        public void Rotate(float x, float y, float z) => _localRotation = _localRotation * Quaternion.Euler(x, y, z);
 
         static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
     }
@@ -450,9 +386,6 @@ namespace UnityEngine
         internal readonly float Seconds;
         public WaitForSeconds(float seconds) { Seconds = seconds; }
     }
-
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
 
     public abstract class CustomYieldInstruction : IEnumerator
     {
@@ -480,20 +413,6 @@ namespace UnityEngine
                 return wait;
             }
         }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> _predicate;
-        public WaitUntil(Func<bool> predicate) { _predicate = predicate; }
-        public override bool keepWaiting => !_predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> _predicate;
-        public WaitWhile(Func<bool> predicate) { _predicate = predicate; }
-        public override bool keepWaiting => _predicate();
     }
 
     public class AsyncOperation : YieldInstruction

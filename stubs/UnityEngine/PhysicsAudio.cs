@@ -9,48 +9,29 @@ namespace UnityEngine
 {
     public enum RigidbodyType2D { Dynamic, Kinematic, Static }
     public enum RigidbodyInterpolation2D { None, Interpolate, Extrapolate }
-    public enum ForceMode2D { Force, Impulse }
 
     public class Rigidbody2D : Component
     {
         public Vector2 velocity { get; set; }
         public float angularVelocity { get; set; }
         public float gravityScale { get; set; } = 1f;
-        public float drag { get; set; }
-        public float mass { get; set; } = 1f;
         public bool simulated { get; set; } = true;
-        public bool freezeRotation { get; set; }
         public RigidbodyType2D bodyType { get; set; }
         public RigidbodyInterpolation2D interpolation { get; set; }
         public bool isKinematic { get => bodyType == RigidbodyType2D.Kinematic; set => bodyType = value ? RigidbodyType2D.Kinematic : RigidbodyType2D.Dynamic; }
-        public Vector2 position { get => transform.position; set => transform.position = new Vector3(value.x, value.y, transform.position.z); }
-
-        public void AddForce(Vector2 force, ForceMode2D mode = ForceMode2D.Force) => velocity += force / Math.Max(mass, 1e-4f);
-        public void MovePosition(Vector2 p) => position = p;
     }
 
     public class Collider2D : Behaviour
     {
-        public bool isTrigger { get; set; }
-        public Vector2 offset { get; set; }
         public Rigidbody2D attachedRigidbody => GetComponentInParent<Rigidbody2D>();
     }
 
-    public class BoxCollider2D : Collider2D
-    {
-        public Vector2 size { get; set; } = Vector2.one;
-    }
-
-    public class CircleCollider2D : Collider2D
-    {
-        public float radius { get; set; } = 0.5f;
-    }
+    public class BoxCollider2D : Collider2D { }
+    public class CircleCollider2D : Collider2D { }
 
     public struct RaycastHit2D
     {
         public Collider2D collider { get; internal set; }
-        public Vector2 point { get; internal set; }
-        public Transform transform => collider?.transform;
         public static implicit operator bool(RaycastHit2D hit) => hit.collider != null;
     }
 
@@ -93,8 +74,6 @@ namespace UnityEngine
     public class AudioClip : Object
     {
         public float length { get; private set; }
-        public int frequency { get; private set; }
-        public int channels { get; private set; }
 
         // Name and length come from the file: the RIFF header's format and data chunks.
         internal static AudioClip FromWav(string path)
@@ -119,8 +98,6 @@ namespace UnityEngine
             return new AudioClip
             {
                 name = Path.GetFileNameWithoutExtension(path),
-                frequency = rate,
-                channels = channels,
                 length = bytesPerSecond > 0 ? (float)dataLen / bytesPerSecond : 0f,
             };
         }
@@ -128,7 +105,6 @@ namespace UnityEngine
 
     public class AudioSource : Behaviour
     {
-        public AudioClip clip { get; set; }
         public bool playOnAwake { get; set; } = true;
         public bool ignoreListenerPause { get; set; }
         public bool loop { get; set; }
@@ -139,7 +115,6 @@ namespace UnityEngine
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
         public AudioRolloffMode rolloffMode { get; set; }
-        public bool isPlaying { get; private set; }
 
         // Nothing is heard here, so what plays is printed.
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
@@ -147,14 +122,6 @@ namespace UnityEngine
         {
             if (clip != null) Console.WriteLine($"[Audio] {clip.name} {clip.length:F2}s");
         }
-
-        public void Play()
-        {
-            isPlaying = clip != null;
-            PlayOneShot(clip);
-        }
-
-        public void Stop() => isPlaying = false;
     }
 
     // Reads local file:// paths at once.
@@ -164,15 +131,12 @@ namespace UnityEngine
 
         public WWW(string url)
         {
-            this.url = url;
             _path = url.StartsWith("file://") ? url.Substring("file://".Length) : url;
             if (!File.Exists(_path)) error = "Cannot read file: " + _path;
         }
 
-        public string url { get; }
         public bool isDone => true;
         public string error { get; }
-        public byte[] bytes => error == null ? File.ReadAllBytes(_path) : new byte[0];
 
         // A PNG gives a texture of its header's size.
         public Texture2D texture
@@ -180,7 +144,7 @@ namespace UnityEngine
             get
             {
                 var tex = new Texture2D(2, 2);
-                if (error == null) tex.LoadImage(bytes);
+                if (error == null) tex.LoadImage(File.ReadAllBytes(_path));
                 return tex;
             }
         }
@@ -191,10 +155,7 @@ namespace UnityEngine
 
 namespace UnityEngine.Networking
 {
-    public class UnityWebRequestAsyncOperation : AsyncOperation
-    {
-        public UnityWebRequest webRequest { get; internal set; }
-    }
+    public class UnityWebRequestAsyncOperation : AsyncOperation { }
 
     public class DownloadHandler
     {
@@ -203,15 +164,12 @@ namespace UnityEngine.Networking
 
     public class DownloadHandlerAudioClip : DownloadHandler
     {
-        public AudioClip audioClip => Clip;
         public static AudioClip GetContent(UnityWebRequest www) => www.downloadHandler?.Clip;
     }
 
     // Reads local file:// paths when sent, and is done at once.
     public class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
-
         readonly AudioType _audioType;
 
         internal UnityWebRequest(string url, AudioType audioType)
@@ -227,7 +185,6 @@ namespace UnityEngine.Networking
         public bool isDone { get; private set; }
         public bool isNetworkError => error != null;
         public bool isHttpError => false;
-        public Result result => isDone ? (error == null ? Result.Success : Result.ConnectionError) : Result.InProgress;
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
@@ -241,7 +198,7 @@ namespace UnityEngine.Networking
             }
             catch (Exception e) { error = e.Message; }
             isDone = true;
-            return new UnityWebRequestAsyncOperation { webRequest = this, isDone = true };
+            return new UnityWebRequestAsyncOperation { isDone = true };
         }
 
         public void Dispose() { }

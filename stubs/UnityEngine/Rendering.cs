@@ -10,11 +10,8 @@ namespace UnityEngine
         MaterialPropertyBlock _block;
 
         public bool enabled { get; set; } = true;
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
         public Material sharedMaterial { get; set; }
         public Material material { get => sharedMaterial ?? (sharedMaterial = new Material((Shader)null)); set => sharedMaterial = value; }
-        public Material[] sharedMaterials { get => sharedMaterial == null ? new Material[0] : new[] { sharedMaterial }; set => sharedMaterial = value.Length > 0 ? value[0] : null; }
-        public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
         public int sortingLayerID { get; set; }
         public string sortingLayerName { get => SortingLayer.IDToName(sortingLayerID); set => sortingLayerID = SortingLayer.NameToID(value); }
         public int sortingOrder { get; set; }
@@ -33,7 +30,6 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer { }
     public class SkinnedMeshRenderer : Renderer { }
-    public class MeshFilter : Component { }
 
     public enum LineAlignment { View, TransformZ }
     public enum LineTextureMode { Stretch, Tile }
@@ -47,12 +43,8 @@ namespace UnityEngine
         public LineAlignment alignment { get; set; }
         public LineTextureMode textureMode { get; set; }
         public float widthMultiplier { get; set; } = 1f;
-        public float startWidth { get; set; }
-        public float endWidth { get; set; }
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
-        public int numCapVertices { get; set; }
-        public int numCornerVertices { get; set; }
 
         public int positionCount
         {
@@ -61,14 +53,12 @@ namespace UnityEngine
         }
 
         public void SetPosition(int index, Vector3 position) => _positions[index] = position;
-        public Vector3 GetPosition(int index) => _positions[index];
     }
 
     public class Shader : Object
     {
         // Any shader name resolves: the stand-in draws nothing, so every shader is as good as another.
         public static Shader Find(string name) => new Shader { name = name };
-        public static int PropertyToID(string name) => name.GetHashCode();
     }
 
     public class Material : Object
@@ -85,8 +75,6 @@ namespace UnityEngine
         public bool HasProperty(string name) => name == "_Color" || name == "_BaseColor" || name == "_TintColor" || _colors.ContainsKey(name);
         public void SetColor(string name, Color value) => _colors[name] = value;
         public Color GetColor(string name) => _colors.TryGetValue(name, out Color c) ? c : Color.white;
-        public void SetFloat(string name, float value) { }
-        public void EnableKeyword(string keyword) { }
     }
 
     public sealed class MaterialPropertyBlock
@@ -96,7 +84,6 @@ namespace UnityEngine
         public bool isEmpty => _colors.Count == 0;
         public void SetColor(string name, Color value) => _colors[name] = value;
         public Color GetColor(string name) => _colors.TryGetValue(name, out Color c) ? c : default;
-        public void Clear() => _colors.Clear();
 
         internal void CopyFrom(MaterialPropertyBlock other)
         {
@@ -153,8 +140,6 @@ namespace UnityEngine
         }
 
         public void SetPixels32(Color32[] colors) => _pixels = (Color32[])colors.Clone();
-        public Color32[] GetPixels32() => (Color32[])_pixels.Clone();
-        public void SetPixel(int x, int y, Color color) { }
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
 
@@ -174,12 +159,9 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
-            => new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
+            => new Sprite { texture = texture };
     }
 
     public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
@@ -219,26 +201,16 @@ namespace UnityEngine
         // The modules are handles onto the system, so a copy written through changes the system.
         MinMaxGradient _startColor = new MinMaxGradient(Color.white);
         MinMaxCurve _startLifetime = new MinMaxCurve(5f);
-        MinMaxCurve _startSize = new MinMaxCurve(1f);
-        MinMaxCurve _startSpeed = new MinMaxCurve(5f);
         float _duration = 5f;
-        bool _loop = true;
         bool _emission = true;
         bool _playing = true;
 
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
         public bool isPlaying => _playing && gameObject.activeInHierarchy;
-        public bool isStopped => !_playing;
-        public bool isEmitting => isPlaying && _emission;
 
-        public void Play() => Play(true);
         public void Play(bool withChildren) => ForEach(withChildren, p => p._playing = true);
-        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) => ForEach(withChildren, p => p._playing = false);
-        public void Clear(bool withChildren = true) { }
-        public void Emit(int count) { }
 
         void ForEach(bool withChildren, Action<ParticleSystem> act)
         {
@@ -253,10 +225,7 @@ namespace UnityEngine
 
             public MinMaxGradient startColor { get => _ps._startColor; set => _ps._startColor = value; }
             public MinMaxCurve startLifetime { get => _ps._startLifetime; set => _ps._startLifetime = value; }
-            public MinMaxCurve startSize { get => _ps._startSize; set => _ps._startSize = value; }
-            public MinMaxCurve startSpeed { get => _ps._startSpeed; set => _ps._startSpeed = value; }
             public float duration { get => _ps._duration; set => _ps._duration = value; }
-            public bool loop { get => _ps._loop; set => _ps._loop = value; }
         }
 
         public struct EmissionModule

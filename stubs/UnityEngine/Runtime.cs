@@ -13,12 +13,8 @@ namespace UnityEngine
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static float realtimeSinceStartup { get; private set; }
-        public static float timeSinceLevelLoad => time - _levelLoadTime;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
-
-        static float _levelLoadTime;
 
         internal static void Advance(float dt)
         {
@@ -29,8 +25,6 @@ namespace UnityEngine
             realtimeSinceStartup += dt;
             time += deltaTime;
         }
-
-        internal static void LevelLoaded() => _levelLoadTime = time;
     }
 
     public enum KeyCode
@@ -54,12 +48,8 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) => _held.Contains(key) || _down.Contains(key);
         public static bool GetKeyDown(KeyCode key) => _down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => false;
         public static bool GetButtonDown(string buttonName) => _buttonsDown.Contains(buttonName);
-        public static bool GetButton(string buttonName) => _buttonsDown.Contains(buttonName);
         public static float GetAxisRaw(string axisName) => _axes.TryGetValue(axisName, out float v) ? v : 0f;
-        public static float GetAxis(string axisName) => GetAxisRaw(axisName);
-        public static bool anyKeyDown => _down.Count > 0 || _buttonsDown.Count > 0;
 
         public static void SetKeys(IEnumerable<KeyCode> held, KeyCode pressed)
         {
@@ -87,8 +77,6 @@ namespace UnityEngine
         public static void Log(object message) => Write("Info", message);
         public static void LogWarning(object message) => Write("Warning", message);
         public static void LogError(object message) => Write("Error", message);
-        public static void LogException(Exception exception) => Write("Error", exception);
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f) { }
 
         static void Write(string level, object message) => Console.WriteLine($"[{level,-7}:{"Unity Log",10}] {message}");
     }
@@ -99,21 +87,6 @@ namespace UnityEngine
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Live.OfType<T>().Where(o => o).ToArray();
 
         public static Object[] FindObjectsOfTypeAll(Type type) => Object.Live.Where(o => type.IsInstanceOfType(o) && o).ToArray();
-
-        public static T Load<T>(string path) where T : Object => null;
-    }
-
-    public static class Application
-    {
-        public static bool isPlaying => true;
-        public static string dataPath => AppContext.BaseDirectory;
-        public static string persistentDataPath => AppContext.BaseDirectory;
-    }
-
-    public static class Screen
-    {
-        public static int width => 1920;
-        public static int height => 1080;
     }
 
     [AttributeUsage(AttributeTargets.Field)]
@@ -133,21 +106,6 @@ namespace UnityEngine
         public RangeAttribute(float min, float max) { this.min = min; this.max = max; }
     }
 
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class TooltipAttribute : Attribute
-    {
-        public readonly string tooltip;
-        public TooltipAttribute(string tooltip) { this.tooltip = tooltip; }
-    }
-
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class RequireComponent : Attribute
-    {
-        public RequireComponent(Type type) { }
-    }
-
-    [AttributeUsage(AttributeTargets.Class)]
-    public sealed class DisallowMultipleComponent : Attribute { }
 }
 
 namespace UnityEngine.Events
@@ -161,16 +119,7 @@ namespace UnityEngine.Events
         readonly List<UnityAction> _listeners = new List<UnityAction>();
         public void AddListener(UnityAction call) => _listeners.Add(call);
         public void RemoveListener(UnityAction call) => _listeners.Remove(call);
-        public void RemoveAllListeners() => _listeners.Clear();
         public void Invoke() { foreach (UnityAction a in _listeners.ToArray()) a(); }
-    }
-
-    public class UnityEvent<T0>
-    {
-        readonly List<UnityAction<T0>> _listeners = new List<UnityAction<T0>>();
-        public void AddListener(UnityAction<T0> call) => _listeners.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => _listeners.Remove(call);
-        public void Invoke(T0 arg0) { foreach (UnityAction<T0> a in _listeners.ToArray()) a(arg0); }
     }
 }
 
@@ -185,15 +134,7 @@ namespace UnityEngine.SceneManagement
 
         public int handle => _handle;
         public string name => _name;
-        public bool isLoaded => _handle != 0;
-        public int buildIndex => -1;
         public bool IsValid() => _handle != 0;
-
-        public GameObject[] GetRootGameObjects()
-        {
-            int h = _handle;
-            return Engine.SceneObjects().Where(g => g.scene.handle == h && g.transform.parent == null).ToArray();
-        }
 
         public static bool operator ==(Scene a, Scene b) => a._handle == b._handle;
         public static bool operator !=(Scene a, Scene b) => a._handle != b._handle;
@@ -208,12 +149,9 @@ namespace UnityEngine.SceneManagement
         internal static readonly Scene DontDestroyScene = new Scene { _handle = -1, _name = "DontDestroyOnLoad" };
 
         public static event UnityEngine.Events.UnityAction<Scene, LoadSceneMode> sceneLoaded;
-        public static event UnityEngine.Events.UnityAction<Scene> sceneUnloaded;
         public static event UnityEngine.Events.UnityAction<Scene, Scene> activeSceneChanged;
 
-        public static int sceneCount => 1;
         public static Scene GetActiveScene() => _active;
-        public static Scene GetSceneAt(int index) => _active;
 
         public static void LoadScene(string sceneName) => Engine.LoadScene(sceneName);
 
@@ -221,8 +159,6 @@ namespace UnityEngine.SceneManagement
         {
             Scene old = _active;
             _active = new Scene { _handle = _nextHandle++, _name = name };
-            Time.LevelLoaded();
-            sceneUnloaded?.Invoke(old);
             activeSceneChanged?.Invoke(old, _active);
             sceneLoaded?.Invoke(_active, LoadSceneMode.Single);
         }
