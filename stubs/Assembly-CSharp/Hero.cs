@@ -20,7 +20,6 @@ public class PlayerData
     public int maxHealth = 5;
     public int healthBlue;
     public int silk = 9;
-    public int silkMax = 18;
     public string CurrentCrestID = "Hunter";
 
     public bool GetBool(string boolName) => _bools.TryGetValue(boolName, out bool v) && v;
@@ -37,11 +36,9 @@ public class HeroControllerStates
     public bool facingRight;
     public bool dashing;
     public bool isBinding;
-    public bool attacking;
     public bool upAttacking;
     public bool downAttacking;
     public bool invulnerable;
-    public bool dead;
 }
 
 public static class SilkSpool
@@ -120,7 +117,6 @@ public class HeroController : MonoBehaviour
     public void TakeDamage(int damageAmount)
     {
         playerData.health = Math.Max(0, playerData.health - damageAmount);
-        cState.dead = playerData.health == 0;
     }
 
     public void TakeSilk(int amount, SilkSpool.SilkTakeSource source)
@@ -132,7 +128,6 @@ public class HeroController : MonoBehaviour
     public void Attack(AttackDirection direction)
     {
         if (_nail != null) FinishAttack();
-        cState.attacking = true;
         cState.upAttacking = direction == AttackDirection.upward;
         cState.downAttacking = direction == AttackDirection.downward;
         string slash = direction == AttackDirection.upward ? "UpSlash" : direction == AttackDirection.downward ? "DownSlash" : "Slash";
@@ -145,7 +140,7 @@ public class HeroController : MonoBehaviour
     {
         NailAttackBase nail = _nail;
         _nail = null;
-        cState.attacking = cState.upAttacking = cState.downAttacking = false;
+        cState.upAttacking = cState.downAttacking = false;
         nail?.EndDamage();
     }
 }
@@ -161,8 +156,6 @@ public class NailAttackBase : MonoBehaviour
 
 public class HealthManager : MonoBehaviour
 {
-    public int hp = 10;
-
     public Vector3 TargetPoint => transform.position;
 }
 

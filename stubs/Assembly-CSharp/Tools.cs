@@ -126,8 +126,6 @@ public class ToolItemManager : ManagerSingleton<ToolItemManager>
 
     public static ToolItem UnlockedTool { get; set; }
 
-    public static event Action<bool> EquippedChanged;
-
     // The game's tool list, made by the host at start.
     public void SetTools(IEnumerable<ToolItem> tools)
     {
@@ -168,7 +166,8 @@ public class ToolItemManager : ManagerSingleton<ToolItemManager>
         SendEquippedChangedEvent(true);
     }
 
-    public static void SendEquippedChangedEvent(bool poolChanged = false) => EquippedChanged?.Invoke(poolChanged);
+    // Tells the game's tool HUD and menus; nothing here shows them, so there is no one to tell.
+    public static void SendEquippedChangedEvent(bool poolChanged = false) { }
 
     public static void ShowQueuedReminder() { }
 }

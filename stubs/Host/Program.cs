@@ -210,7 +210,6 @@ static class Program
             case "attack":
                 Input.PressButton("Attack");
                 Input.SetAxis("Vertical", w.Length < 2 ? 0f : w[1] == "up" ? 1f : w[1] == "down" ? -1f : 0f);
-                Input.SetAxis("Horizontal", _hero.cState.facingRight ? 1f : -1f);
                 break;
             case "dash":
                 _hero.StartDash();
