@@ -265,7 +265,7 @@ static class Program
     {
         Vector3 p = _hero.transform.position;
         PlayerData pd = _hero.playerData;
-        int shown = _hero.GetComponentsInChildren<Renderer>(true).Count(r => r.enabled);
+        Renderer[] renderers = _hero.GetComponentsInChildren<Renderer>(true);
         Color tint = Gameplay.LifebloodTintColour;
         // Enemies the hero's body passes through, as a phase dash leaves them.
         var body = _hero.GetComponent<Collider2D>();
@@ -273,7 +273,7 @@ static class Program
             .Where(e => e.GetComponentsInChildren<Collider2D>(true).Any(c => Physics2D.GetIgnoreCollision(body, c)))
             .Select(e => e.name));
         Console.WriteLine($"[Host] status scene={SceneManager.GetActiveScene().name} pos=({p.x:F2}, {p.y:F2}) facing={(_hero.cState.facingRight ? "right" : "left")} " +
-            $"health={pd.health} silk={pd.silk} blue={pd.healthBlue} invincible={_hero.invincible} renderers={shown}/{_hero.GetComponentsInChildren<Renderer>(true).Length} " +
+            $"health={pd.health} silk={pd.silk} blue={pd.healthBlue} invincible={_hero.invincible} renderers={renderers.Count(r => r.enabled)}/{renderers.Length} " +
             $"tint=({tint.r:F2}, {tint.g:F2}, {tint.b:F2}, {tint.a:F2}) ignoring={(ignoring.Length > 0 ? ignoring : "none")}");
     }
 }

@@ -33,6 +33,9 @@ namespace UnityEngine
 
         static bool Alive(Object o) => (object)o != null && !o._destroyed;
 
+        // The game object an object stands on: itself, or a component's owner.
+        static GameObject OwnerOf(Object o) => o as GameObject ?? (o as Component)?.gameObject;
+
         public static implicit operator bool(Object o) => Alive(o);
 
         public static bool operator ==(Object a, Object b)
@@ -55,7 +58,7 @@ namespace UnityEngine
 
         public static void DontDestroyOnLoad(Object target)
         {
-            GameObject go = target as GameObject ?? (target as Component)?.gameObject;
+            GameObject go = OwnerOf(target);
             if (go == null) return;
             go.transform.root.gameObject.SetSceneRecursive(SceneManager.DontDestroyScene);
         }
@@ -68,7 +71,7 @@ namespace UnityEngine
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation)
         {
             Object copy = Instantiate(original);
-            GameObject go = copy as GameObject ?? (copy as Component)?.gameObject;
+            GameObject go = OwnerOf(copy);
             if (go != null)
             {
                 go.transform.position = position;
@@ -94,16 +97,14 @@ namespace UnityEngine
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
             => FindObjectsOfType(typeof(T), includeInactive).Cast<T>().ToArray();
 
-        public static Object[] FindObjectsOfType(Type type) => FindObjectsOfType(type, false);
-
         // Scene objects only (assets are left out), active ones unless asked.
-        public static Object[] FindObjectsOfType(Type type, bool includeInactive)
+        static Object[] FindObjectsOfType(Type type, bool includeInactive)
         {
             var found = new List<Object>();
             foreach (Object o in Live.ToArray())
             {
                 if (!type.IsInstanceOfType(o) || !Alive(o)) continue;
-                GameObject go = o as GameObject ?? (o as Component)?.gameObject;
+                GameObject go = OwnerOf(o);
                 if (go == null || !go.scene.IsValid()) continue;
                 if (!includeInactive && !go.activeInHierarchy) continue;
                 found.Add(o);
