@@ -40,7 +40,8 @@ internal static class WispExternalAudio
             // C:/mods/chant.wav.
             string url = "file://" + path.Replace("\\", "/");
 
-            var req = UnityWebRequestMultimedia.GetAudioClip(url, type);
+            // Disposed on every path; the clip taken from it stays valid.
+            using var req = UnityWebRequestMultimedia.GetAudioClip(url, type);
             var op = req.SendWebRequest();
             // This busy-waits on the calling thread until the request finishes, so the game stalls
             // while a file loads.

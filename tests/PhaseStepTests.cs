@@ -46,15 +46,17 @@ public class PhaseStepTests
     public void ChargedDashPhasesThroughEnemiesUnchargedDashIsPlain()
     {
         string output = HostRun.Run("equip Phase_Step\nenemy Crawler 3 0\ndash\nstatus\nobjects PhaseStep_Burst\nwait 0.5\n" +
-            "wisp\ndash\nstatus\nobjects PhaseStep_Burst\nwait 0.2\nstatus\nwait 0.15\nstatus\nobjects PhaseStep_Burst\nquit\n");
+            "wisp\ndash\nstatus\nobjects PhaseStep_Burst\nwait 0.2\nstatus\nwait 0.1\nstatus\nwait 0.15\nstatus\nobjects PhaseStep_Burst\nquit\n");
         string[] status = Lines(output, "[Host] status");
         Assert.Contains("invincible=False renderers=3/3", status[0]);
         Assert.EndsWith("ignoring=none", status[0].TrimEnd());
         Assert.Contains("invincible=True renderers=0/3", status[1]);
         Assert.EndsWith("ignoring=Crawler", status[1].TrimEnd());
-        Assert.Contains("invincible=True renderers=3/3", status[2]);
-        Assert.Contains("invincible=False renderers=3/3", status[3]);
-        Assert.EndsWith("ignoring=none", status[3].TrimEnd());
+        // The charged dash outlasts a plain one (0.2 s), then the hero shows again before the grace ends.
+        Assert.Contains("invincible=True renderers=0/3", status[2]);
+        Assert.Contains("invincible=True renderers=3/3", status[3]);
+        Assert.Contains("invincible=False renderers=3/3", status[4]);
+        Assert.EndsWith("ignoring=none", status[4].TrimEnd());
 
         string[] bursts = Lines(output, "[Host] object PhaseStep_Burst");
         Assert.Equal(3, bursts.Length);

@@ -548,29 +548,19 @@ When worn, horizontal attacks trail arcs of flame through the air.
             try
             {
                 if (!File.Exists(fullPath)) return null;
-                string url = "file://" + fullPath.Replace("\\", "/");
-                using (var www = new UnityEngine.WWW(url))
-                {
-                    float until = Time.realtimeSinceStartup + 10f;
-                    // Waits for the file load for at most 10 s of real time. If the load has not
-                    // finished by then, null is returned.
-                    while (!www.isDone && Time.realtimeSinceStartup < until) { } // blocking but fine
-                    if (!www.isDone && string.IsNullOrEmpty(www.error)) return null;
-                    if (!string.IsNullOrEmpty(www.error)) return null;
+                // Read and decoded at once: a WWW load can need frames that a wait here would block.
+                var tex = new Texture2D(2, 2);
+                if (!tex.LoadImage(File.ReadAllBytes(fullPath))) return null;
+                tex.wrapMode = TextureWrapMode.Clamp;
+                tex.filterMode = FilterMode.Bilinear;
 
-                    var tex = www.texture;
-                    if (tex == null) return null;
-                    tex.wrapMode = TextureWrapMode.Clamp;
-                    tex.filterMode = FilterMode.Bilinear;
-
-                    var rect = new Rect(0, 0, tex.width, tex.height);
-                    var pivot = pivot01 ?? new Vector2(0.5f, 0.5f);
-                    // With ppu 100, a 256x256 PNG becomes a sprite 2.56 units wide, with its pivot
-                    // at the centre by default.
-                    var sp = Sprite.Create(tex, rect, pivot, ppu);
-                    sp.name = Path.GetFileName(fullPath) + "_Sprite";
-                    return sp;
-                }
+                var rect = new Rect(0, 0, tex.width, tex.height);
+                var pivot = pivot01 ?? new Vector2(0.5f, 0.5f);
+                // With ppu 100, a 256x256 PNG becomes a sprite 2.56 units wide, with its pivot
+                // at the centre by default.
+                var sp = Sprite.Create(tex, rect, pivot, ppu);
+                sp.name = Path.GetFileName(fullPath) + "_Sprite";
+                return sp;
             }
             catch { return null; }
         }

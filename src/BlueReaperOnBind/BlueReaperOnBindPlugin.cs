@@ -67,46 +67,29 @@ Getting hit during a bind will result in the bearer's silk being scattered aroun
             Logger.LogInfo("[BlueReaperOnBind] Loaded. Ctrl+J to grant + equip.");
         }
 
-        // ---------- Sprites: WWW-based PNG load for THIS item only (icon sprites only) ----------
+        // ---------- Sprites: PNG load from disk for THIS item only (icon sprites only) ----------
         static Sprite LoadSpriteFromPng_WWW(string fullPath, float ppu = 100f, Vector2? pivot01 = null)
         {
             try
             {
                 if (string.IsNullOrEmpty(fullPath) || !File.Exists(fullPath)) return null;
-                string uri = "file://" + fullPath.Replace("\\", "/");
 
-                // WWW loads asynchronously. The busy loop below blocks the main thread for up to
-                // 10 seconds of real time until loading finishes.
-                using (var www = new WWW(uri))
-                {
-                    float t0 = Time.realtimeSinceStartup;
-                    while (!www.isDone && Time.realtimeSinceStartup - t0 < 10f)
-                    {
-                        // blocking wait intentionally
-                    }
-                    // A load that times out without an error is treated the same as a failure, and
-                    // no sprite is returned.
-                    if (!www.isDone && string.IsNullOrEmpty(www.error))
-                        return null;
+                // Read and decoded at once: WWW loads asynchronously, and a wait here would block
+                // the main thread. An unreadable PNG yields no sprite.
+                Texture2D tex = new Texture2D(2, 2);
+                if (!tex.LoadImage(File.ReadAllBytes(fullPath))) return null;
 
-                    if (!string.IsNullOrEmpty(www.error))
-                        return null;
+                // Clamping stops the icon edges from bleeding across from the opposite side
+                // when the sprite is sampled bilinearly.
+                tex.wrapMode = TextureWrapMode.Clamp;
+                tex.filterMode = FilterMode.Bilinear;
 
-                    Texture2D tex = www.texture;
-                    if (tex == null) return null;
+                Rect rect = new Rect(0, 0, tex.width, tex.height);
+                Vector2 pivot = pivot01 ?? new Vector2(0.5f, 0.5f);
 
-                    // Clamping stops the icon edges from bleeding across from the opposite side
-                    // when the sprite is sampled bilinearly.
-                    tex.wrapMode = TextureWrapMode.Clamp;
-                    tex.filterMode = FilterMode.Bilinear;
-
-                    Rect rect = new Rect(0, 0, tex.width, tex.height);
-                    Vector2 pivot = pivot01 ?? new Vector2(0.5f, 0.5f);
-
-                    var spr = Sprite.Create(tex, rect, pivot, ppu);
-                    spr.name = Path.GetFileName(fullPath) + "_Sprite";
-                    return spr;
-                }
+                var spr = Sprite.Create(tex, rect, pivot, ppu);
+                spr.name = Path.GetFileName(fullPath) + "_Sprite";
+                return spr;
             }
             catch
             {
@@ -523,11 +506,11 @@ Getting hit during a bind will result in the bearer's silk being scattered aroun
             try
             {
                 // Unlock tests are marked complete before unlocking, so the unlock call is not
-                // gated on progress. Any exception is swallowed.
+                // gated on progress. An exception is logged, not thrown.
                 tool.SetUnlockedTestsComplete();
                 tool.Unlock(null, ToolItem.PopupFlags.All);
             }
-            catch { /* non-fatal */ }
+            catch (Exception e) { Log?.LogWarning($"[BlueReaperOnBind] Unlock failed: {e.Message}"); }
         }
 
         static void CopySpriteField(object dst, object src, string field)

@@ -601,38 +601,21 @@ namespace BlueReaperTicker
             {
                 if (!File.Exists(fullPath)) return null;
 
-                string url = "file://" + fullPath.Replace("\\", "/");
-                using (var www = new WWW(url))
-                {
-                    float start = Time.realtimeSinceStartup;
-                    // Busy-waits on the calling thread for up to 10 s of real time; this runs
-                    // during clone creation, so a slow file read stalls the game for that long.
-                    while (!www.isDone && (Time.realtimeSinceStartup - start) < 10f)
-                    {
-                        // block; this is an offline local load
-                    }
+                // Read and decoded at once during clone creation: a WWW load can need frames that
+                // a wait here would block. An unreadable PNG yields no sprite.
+                var tex = new Texture2D(2, 2);
+                if (!tex.LoadImage(File.ReadAllBytes(fullPath))) return null;
 
-                    // Still loading after the wait and no error means a timeout; both that and an
-                    // error yield no sprite.
-                    if (!www.isDone && string.IsNullOrEmpty(www.error))
-                        return null; // timeout, no error string
-                    if (!string.IsNullOrEmpty(www.error))
-                        return null;
+                tex.wrapMode = TextureWrapMode.Clamp;
+                tex.filterMode = FilterMode.Bilinear;
 
-                    var tex = www.texture;
-                    if (!tex) return null;
-
-                    tex.wrapMode = TextureWrapMode.Clamp;
-                    tex.filterMode = FilterMode.Bilinear;
-
-                    var rect = new Rect(0, 0, tex.width, tex.height);
-                    // Defaults the pivot to the centre; pixels per unit 100 means a 100 px wide
-                    // icon spans one world unit.
-                    var piv = pivot01 ?? new Vector2(0.5f, 0.5f);
-                    var sprite = Sprite.Create(tex, rect, piv, ppu);
-                    sprite.name = Path.GetFileName(fullPath) + "_Sprite";
-                    return sprite;
-                }
+                var rect = new Rect(0, 0, tex.width, tex.height);
+                // Defaults the pivot to the centre; pixels per unit 100 means a 100 px wide
+                // icon spans one world unit.
+                var piv = pivot01 ?? new Vector2(0.5f, 0.5f);
+                var sprite = Sprite.Create(tex, rect, piv, ppu);
+                sprite.name = Path.GetFileName(fullPath) + "_Sprite";
+                return sprite;
             }
             catch { return null; }
         }

@@ -598,28 +598,21 @@ namespace FisherpinFollowerViaLab
             catch { }
         }
 
-        // PNG loader (WWW, vanilla-proof)
+        // PNG loader (from disk, vanilla-proof)
         static Sprite LoadSpriteFromPng_WWW(string fullPath, float ppu = 100f, Vector2? pivot01 = null)
         {
             try
             {
                 if (!File.Exists(fullPath)) return null;
-                var url = "file://" + fullPath.Replace("\\", "/");
-                using (var www = new WWW(url))
-                {
-                    float t0 = Time.realtimeSinceStartup;
-                    while (!www.isDone && Time.realtimeSinceStartup - t0 < 10f) { }
-                    if (!www.isDone && string.IsNullOrEmpty(www.error)) return null;
-                    if (!string.IsNullOrEmpty(www.error)) return null;
-                    var tex = www.texture; if (!tex) return null;
-                    tex.wrapMode = TextureWrapMode.Clamp;
-                    tex.filterMode = FilterMode.Bilinear;
-                    var rect = new Rect(0, 0, tex.width, tex.height);
-                    var pivot = pivot01 ?? new Vector2(0.5f, 0.5f);
-                    var s = Sprite.Create(tex, rect, pivot, ppu);
-                    s.name = Path.GetFileName(fullPath) + "_Sprite";
-                    return s;
-                }
+                // Read and decoded at once: a WWW load can need frames that a wait here would block.
+                var tex = new Texture2D(2, 2); if (!tex.LoadImage(File.ReadAllBytes(fullPath))) return null;
+                tex.wrapMode = TextureWrapMode.Clamp;
+                tex.filterMode = FilterMode.Bilinear;
+                var rect = new Rect(0, 0, tex.width, tex.height);
+                var pivot = pivot01 ?? new Vector2(0.5f, 0.5f);
+                var s = Sprite.Create(tex, rect, pivot, ppu);
+                s.name = Path.GetFileName(fullPath) + "_Sprite";
+                return s;
             }
             catch { return null; }
         }
@@ -1003,10 +996,10 @@ namespace FisherpinFollowerViaLab
                 yield return StartCoroutine(EnsureIdlePinsNow());
                 StartCoroutine(FullRecreateIdlePinsNow());
 
-                var hero = FindHero();
-                if (hero)
+                // The sorting component sits on each pin, not under the hero.
+                foreach (var pin in _idles)
                 {
-                    var sorter = hero.GetComponentInChildren<MatchHeroSorting>();
+                    var sorter = pin ? pin.GetComponent<MatchHeroSorting>() : null;
                     if (sorter != null) sorter.StartCoroutine(sorter.ReapplyAfterScene());
                 }
             }
@@ -1085,6 +1078,7 @@ namespace FisherpinFollowerViaLab
         var go = UnityEngine.Object.Instantiate(_idleBakedPrefab);
         go.name = $"FisherpinIdle_{slot}";
         go.SetActive(true);
+        go.AddComponent<MatchHeroSorting>();
 
         int face = GetFacingSign(hero);
         go.transform.position = hero.transform.position + new Vector3(1.2f * face, 0.9f + 0.18f * slot, -0.1f);
@@ -1419,7 +1413,7 @@ namespace FisherpinFollowerViaLab
             // -------- DASH PHASE (steerable) --------
             while (Time.unscaledTime < dashEnd)
             {
-                if (!proj || !rb) yield break;
+                if (!proj || !rb) { if (idle) idle.SetVisible(true); yield break; }
                 if (!IsToolEquippedLazy()) break;
 
                 Vector2 desired = ReadAimDirFallbackFacing(facing);

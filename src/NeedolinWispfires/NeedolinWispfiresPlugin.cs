@@ -60,27 +60,14 @@ namespace NeedolinWispfires
             try
             {
                 if (!File.Exists(fullPath)) return null;
-                // WWW needs a file URL, so Windows backslashes are turned into forward slashes.
-                string url = "file://" + fullPath.Replace("\\", "/");
-                using (WWW www = new WWW(url))
-                {
-                    float t0 = Time.realtimeSinceStartup;
-                    // This loop spins on the calling thread until the request finishes or 10
-                    // seconds of real time pass. Nothing else runs on that thread meanwhile, so
-                    // the file is loaded synchronously.
-                    while (!www.isDone && (Time.realtimeSinceStartup - t0) < 10.0f) { }
-                    // A request that is still not done but has no error is treated as a timeout.
-                    // It is logged separately from a real load error.
-                    if (!www.isDone && string.IsNullOrEmpty(www.error)) { Log?.LogWarning($"[NeedolinWispfires] WWW timed out: {url}"); return null; }
-                    if (!string.IsNullOrEmpty(www.error)) { Log?.LogWarning($"[NeedolinWispfires] WWW PNG error: {www.error}"); return null; }
-                    Texture2D tex = www.texture;
-                    if (tex == null) { Log?.LogWarning($"[NeedolinWispfires] WWW.texture null for {fullPath}"); return null; }
-                    tex.wrapMode = TextureWrapMode.Clamp; tex.filterMode = FilterMode.Bilinear;
-                    // The sprite covers the whole texture, pivoting on the center unless a pivot
-                    // is given.
-                    Rect r = new Rect(0, 0, tex.width, tex.height); Vector2 p = pivot01 ?? new Vector2(0.5f, 0.5f);
-                    Sprite s = Sprite.Create(tex, r, p, ppu); s.name = Path.GetFileName(fullPath) + "_Sprite"; return s;
-                }
+                // Read and decoded at once: a WWW load can need frames that a wait here would block.
+                Texture2D tex = new Texture2D(2, 2);
+                if (!tex.LoadImage(File.ReadAllBytes(fullPath))) { Log?.LogWarning($"[NeedolinWispfires] PNG error: {fullPath}"); return null; }
+                tex.wrapMode = TextureWrapMode.Clamp; tex.filterMode = FilterMode.Bilinear;
+                // The sprite covers the whole texture, pivoting on the center unless a pivot
+                // is given.
+                Rect r = new Rect(0, 0, tex.width, tex.height); Vector2 p = pivot01 ?? new Vector2(0.5f, 0.5f);
+                Sprite s = Sprite.Create(tex, r, p, ppu); s.name = Path.GetFileName(fullPath) + "_Sprite"; return s;
             }
             catch (Exception e) { Log?.LogWarning($"[NeedolinWispfires] LoadSpriteFromPng_WWW failed: {e}"); return null; }
         }
@@ -386,10 +373,10 @@ namespace NeedolinWispfires
                 if (Time.unscaledTime >= _nextScanAt)
                 {
                     // The physics scan runs at most every 0.25 s of unscaled time. Between scans,
-                    // picks come from the cached list. Entries leave the list only when their
-                    // object is destroyed.
+                    // picks come from the cached list, which each scan rebuilds from the enemies
+                    // then in range.
                     _nextScanAt = Time.unscaledTime + 0.25f;
-                    _tracked.RemoveAll(h => h == null);
+                    _tracked.Clear();
                     Collider2D[] cols = Physics2D.OverlapCircleAll(center, EnemyScanRadius);
                     for (int i = 0; i < cols.Length; i++)
                     {
@@ -812,8 +799,8 @@ namespace NeedolinWispfires
 
         private static void TryUnlock(ToolItem tool)
         {
-            // Unlock failures are swallowed, so the hotkey logs success regardless.
-            try { tool.SetUnlockedTestsComplete(); tool.Unlock(null, ToolItem.PopupFlags.All); } catch { }
+            // Unlock failures are logged, not thrown.
+            try { tool.SetUnlockedTestsComplete(); tool.Unlock(null, ToolItem.PopupFlags.All); } catch (Exception e) { Log?.LogWarning($"[NeedolinWispfires] Unlock failed: {e.Message}"); }
         }
 
         // utility copies

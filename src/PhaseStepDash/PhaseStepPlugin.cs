@@ -510,8 +510,8 @@ namespace PhaseStepDash
             TrySetPrivateSpriteField(basic, "popupIconOverride", sprite);
 
             // An equipped-changed event is raised so the HUD and inventory pick up the new sprite.
-            // Its argument is whether the tool is currently equipped.
-            try { ToolItemManager.SendEquippedChangedEvent(IsToolEquippedByName(ToolInternalName)); } catch { }
+            // It marks the pool changed, as the unlock nudge does, so the inventory refreshes.
+            try { ToolItemManager.SendEquippedChangedEvent(poolChanged: true); } catch { }
         }
 
         private static void TrySwapToolIcon(bool charged)
@@ -532,46 +532,24 @@ namespace PhaseStepDash
             {
                 if (string.IsNullOrEmpty(fullPath) || !File.Exists(fullPath)) return null;
 
-                string url = "file://" + fullPath.Replace("\\", "/");
-                using (var www = new WWW(url))
+                // Read and decoded at once: a WWW load can need frames that a wait here would block.
+                var tex = new Texture2D(2, 2);
+                if (!tex.LoadImage(File.ReadAllBytes(fullPath)))
                 {
-                    const float timeoutSeconds = 10f;
-                    float start = Time.realtimeSinceStartup;
-                    // This busy-waits on the main thread for up to 10 seconds, blocking the frame
-                    // until the file finishes loading.
-                    while (!www.isDone && Time.realtimeSinceStartup - start < timeoutSeconds) { /* spin-locked load (startup only) */ }
-
-                    // The wait ran out with no error reported. That is treated as a timeout and no
-                    // sprite is returned.
-                    if (!www.isDone && string.IsNullOrEmpty(www.error))
-                    {
-                        Log?.LogWarning("[PhaseStep] WWW timed out: " + url);
-                        return null;
-                    }
-                    if (!string.IsNullOrEmpty(www.error))
-                    {
-                        Log?.LogWarning("[PhaseStep] WWW PNG error: " + www.error);
-                        return null;
-                    }
-
-                    var tex = www.texture;
-                    if (tex == null)
-                    {
-                        Log?.LogWarning("[PhaseStep] WWW.texture null for " + fullPath);
-                        return null;
-                    }
-
-                    tex.wrapMode = TextureWrapMode.Clamp;
-                    tex.filterMode = FilterMode.Bilinear;
-
-                    // The sprite covers the whole texture, with its pivot centred by default and
-                    // 100 pixels per unit.
-                    var rect = new Rect(0f, 0f, tex.width, tex.height);
-                    var pivot = pivot01 ?? new Vector2(0.5f, 0.5f);
-                    var sprite = Sprite.Create(tex, rect, pivot, ppu);
-                    sprite.name = Path.GetFileName(fullPath) + "_Sprite";
-                    return sprite;
+                    Log?.LogWarning("[PhaseStep] PNG error: " + fullPath);
+                    return null;
                 }
+
+                tex.wrapMode = TextureWrapMode.Clamp;
+                tex.filterMode = FilterMode.Bilinear;
+
+                // The sprite covers the whole texture, with its pivot centred by default and
+                // 100 pixels per unit.
+                var rect = new Rect(0f, 0f, tex.width, tex.height);
+                var pivot = pivot01 ?? new Vector2(0.5f, 0.5f);
+                var sprite = Sprite.Create(tex, rect, pivot, ppu);
+                sprite.name = Path.GetFileName(fullPath) + "_Sprite";
+                return sprite;
             }
             catch (Exception e)
             {
@@ -677,7 +655,8 @@ namespace PhaseStepDash
                     if (!File.Exists(path)) return null;
                     AudioType t = GuessType(path);
                     string uri = "file://" + path.Replace("\\", "/");
-                    var req = UnityWebRequestMultimedia.GetAudioClip(uri, t);
+                    // Disposed on every path; the clip taken from it stays valid.
+                    using var req = UnityWebRequestMultimedia.GetAudioClip(uri, t);
                     var op = req.SendWebRequest();
                     // This spins with no timeout until the request completes, blocking the main
                     // thread for that whole time.
@@ -1258,6 +1237,8 @@ namespace PhaseStepDash
                     SpawnFlameBurstAtHero();
                     _restoreInvulnAt = 0f;
                 }
+                // Game i-frames that outlast the grace keep ours on; it is cleared once they run out.
+                else if (!dashing && _restoreInvulnAt == 0f && _ownsInvul) SafeClearInvulIfOurs();
             }
             private void CleanupAll()
             {
@@ -1273,6 +1254,8 @@ namespace PhaseStepDash
             private void OnDashStart(HeroController hc)
             {
                 _dashStartTime = Time.time;
+                // The charged dash runs the game's own length scaled up, never past the cap.
+                _dashTargetDuration = Mathf.Min(ProbeDashBaseDuration(hc) * DASH_DURATION_SCALE, MAX_DASH_DURATION);
 
                 // Start suppressing enemy collisions immediately
                 DisableEnemyCollision();
@@ -1351,8 +1334,8 @@ namespace PhaseStepDash
             {
                 TrySetFloat(hc, new[] { "dashDuration", "dashTimeMax", "dashMaxTime", "dashTotalTime" }, target);
 
-                // If the game uses a stopTime approach, extend it to now + target
-                TrySetFloat(hc, new[] { "dashStopTime" }, Time.time + target);
+                // If the game uses a stopTime approach, pin it to the dash start + target
+                TrySetFloat(hc, new[] { "dashStopTime" }, _dashStartTime + target);
             }
 
             // Reset any running timers so the ticker actually runs the longer time

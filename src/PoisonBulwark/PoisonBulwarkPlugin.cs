@@ -495,7 +495,7 @@ namespace PoisonBulwark
                 tool.SetUnlockedTestsComplete();
                 tool.Unlock(null, ToolItem.PopupFlags.PopupMessage | ToolItem.PopupFlags.PlayAudio);
             }
-            catch { /* non-fatal */ }
+            catch (Exception e) { Log?.LogWarning($"[PoisonBulwark] Unlock failed: {e.Message}"); }
         }
 
         // ---------- Reflection helpers (icons & flags) ----------
@@ -527,38 +527,28 @@ namespace PoisonBulwark
             }
         }
 
-        // Load a PNG (single file) via WWW
+        // Load a PNG (single file) from disk
         private static Sprite LoadSpriteFromPng_WWW(string fullPath, float ppu = 100f, Vector2? pivot01 = null)
         {
             try
             {
                 // Returns null for a missing file, and the caller keeps the template icons.
                 if (!File.Exists(fullPath)) return null;
-                // WWW needs a file URL, so backslashes are turned into forward slashes.
-                string url = "file://" + fullPath.Replace("\\", "/");
 
-                using (var req = new WWW(url))
-                {
-                    float t0 = Time.realtimeSinceStartup;
-                    // Waits for the load in place for up to 10 seconds of real time.
-                    while (!req.isDone && (Time.realtimeSinceStartup - t0) < 10f) { }
-                    if (!req.isDone && string.IsNullOrEmpty(req.error)) { Log?.LogWarning($"[PoisonBulwark] WWW timed out: {url}"); return null; }
-                    if (!string.IsNullOrEmpty(req.error)) { Log?.LogWarning($"[PoisonBulwark] WWW PNG error: {req.error}"); return null; }
+                // Read and decoded at once: a WWW load can need frames that a wait here would block.
+                var tex = new Texture2D(2, 2);
+                if (!tex.LoadImage(File.ReadAllBytes(fullPath))) { Log?.LogWarning($"[PoisonBulwark] PNG error: {fullPath}"); return null; }
 
-                    var tex = req.texture;
-                    if (tex == null) { Log?.LogWarning($"[PoisonBulwark] WWW.texture null for {fullPath}"); return null; }
+                tex.wrapMode = TextureWrapMode.Clamp;
+                tex.filterMode = FilterMode.Bilinear;
 
-                    tex.wrapMode = TextureWrapMode.Clamp;
-                    tex.filterMode = FilterMode.Bilinear;
-
-                    var rect = new Rect(0, 0, tex.width, tex.height);
-                    var pivot = pivot01 ?? new Vector2(0.5f, 0.5f);
-                    // With ppu 100, a 200×200 image becomes a sprite 2×2 units in size, centred on
-                    // its middle.
-                    var sprite = Sprite.Create(tex, rect, pivot, ppu);
-                    sprite.name = Path.GetFileName(fullPath) + "_Sprite";
-                    return sprite;
-                }
+                var rect = new Rect(0, 0, tex.width, tex.height);
+                var pivot = pivot01 ?? new Vector2(0.5f, 0.5f);
+                // With ppu 100, a 200×200 image becomes a sprite 2×2 units in size, centred on
+                // its middle.
+                var sprite = Sprite.Create(tex, rect, pivot, ppu);
+                sprite.name = Path.GetFileName(fullPath) + "_Sprite";
+                return sprite;
             }
             catch (Exception ex)
             {
@@ -688,10 +678,9 @@ namespace PoisonBulwark
 
             private IEnumerator TickRoutine()
             {
-                // If there is no hero yet, the routine ends at once but leaves _tickCR set, so
-                // StartTick will not start another until StopTick clears it.
-                var hc = HeroController.instance;
-                if (hc == null) yield break;
+                // With no hero yet the routine waits for one: ending here would leave _tickCR
+                // set, and StartTick would never start another.
+                while (HeroController.instance == null) yield return null;
 
                 // OFFSET: start after ~1 second
                 yield return new WaitForSeconds(1f);

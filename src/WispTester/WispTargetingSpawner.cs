@@ -244,7 +244,7 @@ namespace WispTester
             {
                 prevBody = rb2d.bodyType;
                 rb2d.velocity = Vector2.zero;
-                rb2d.angularVelocity = 1f;
+                rb2d.angularVelocity = 0f;
                 rb2d.gravityScale = 0f;
                 // Kinematic with zero gravity keeps the held wisp hovering until release.
                 rb2d.bodyType = RigidbodyType2D.Kinematic;

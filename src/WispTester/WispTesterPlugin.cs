@@ -13,6 +13,7 @@ namespace WispTester
     public class WispTesterPlugin : BaseUnityPlugin
     {
         internal static ManualLogSource Log;
+        private Harmony _harmony;
 
         private void OnEnable()
         {
@@ -23,10 +24,10 @@ namespace WispTester
             // ChantPatch can fire.
             DamageHooker.EnsurePatched(Logger);
             WispExternalAudio.TryLoad(Logger, this);
-            var harmony = new Harmony("com.calretec.wispaudio");
+            _harmony = new Harmony("com.calretec.wispaudio");
             // Only ChantPatch is applied under this id; the damage hook uses its own Harmony id so
             // it can be removed alone.
-            harmony.PatchAll(typeof(ChantPatch));
+            _harmony.PatchAll(typeof(ChantPatch));
             Logger.LogInfo("[WispAudio] Rewind + Chant patches loaded.");
         }
 
@@ -34,6 +35,8 @@ namespace WispTester
         {
             SceneManager.sceneLoaded -= OnSceneLoaded;
             DamageHooker.Unpatch();
+            // Unpatched here so a re-enable applies ChantPatch once, not once more each time.
+            _harmony?.UnpatchSelf();
         }
 
         /// <summary>

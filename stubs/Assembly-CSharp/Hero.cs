@@ -57,8 +57,9 @@ public class HeroController : MonoBehaviour
     public HeroControllerStates cState = new HeroControllerStates();
     public PlayerData playerData;
     public bool invincible;
+    // The dash ends at this time; PhaseStepDash reads and moves it by this name.
+    public float dashStopTime;
 
-    float _dashLeft;
     float _bindLeft;
     float _attackLeft;
     NailAttackBase _nail;
@@ -75,7 +76,7 @@ public class HeroController : MonoBehaviour
     {
         // The hero's attack state machine listens for the attack input every frame.
         _listenForAttack.OnUpdate();
-        if (cState.dashing && (_dashLeft -= Time.deltaTime) <= 0f) cState.dashing = false;
+        if (cState.dashing && Time.time >= dashStopTime) cState.dashing = false;
         if (cState.isBinding && (_bindLeft -= Time.deltaTime) <= 0f) EndBind();
         if (_nail != null && (_attackLeft -= Time.deltaTime) <= 0f) FinishAttack();
     }
@@ -94,7 +95,7 @@ public class HeroController : MonoBehaviour
     public void StartDash()
     {
         cState.dashing = true;
-        _dashLeft = DashLength;
+        dashStopTime = Time.time + DashLength;
     }
 
     // A bind spends 9 silk at once, then heals when it ends.

@@ -123,34 +123,6 @@ namespace UnityEngine
             if (clip != null) Console.WriteLine($"[Audio] {clip.name} {clip.length:F2}s");
         }
     }
-
-    // Reads local file:// paths at once.
-    public class WWW : IDisposable
-    {
-        readonly string _path;
-
-        public WWW(string url)
-        {
-            _path = url.StartsWith("file://") ? url.Substring("file://".Length) : url;
-            if (!File.Exists(_path)) error = "Cannot read file: " + _path;
-        }
-
-        public bool isDone => true;
-        public string error { get; }
-
-        // A PNG gives a texture of its header's size.
-        public Texture2D texture
-        {
-            get
-            {
-                var tex = new Texture2D(2, 2);
-                if (error == null) tex.LoadImage(File.ReadAllBytes(_path));
-                return tex;
-            }
-        }
-
-        public void Dispose() { }
-    }
 }
 
 namespace UnityEngine.Networking
