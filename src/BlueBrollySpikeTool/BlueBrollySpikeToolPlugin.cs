@@ -543,7 +543,7 @@ When worn, horizontal attacks trail arcs of flame through the air.
         // ------------------------------------------------------------
         // 🔹 NEW: Disk PNG → Sprite (single file) + swap for 5 fields
         // ------------------------------------------------------------
-        private static Sprite LoadSpriteFromPng_WWW(string fullPath, float ppu = 100f, Vector2? pivot01 = default)
+        private static Sprite LoadSpriteFromPng(string fullPath, float ppu = 100f, Vector2? pivot01 = default)
         {
             try
             {
@@ -582,7 +582,7 @@ When worn, horizontal attacks trail arcs of flame through the air.
             if (string.IsNullOrEmpty(dir)) return;
 
             var abs = Path.Combine(dir, fileName);
-            var sp = LoadSpriteFromPng_WWW(abs, ppu);
+            var sp = LoadSpriteFromPng(abs, ppu);
             if (sp == null) return;
 
             TrySetPrivateSpriteField(tib, "inventorySprite", sp);

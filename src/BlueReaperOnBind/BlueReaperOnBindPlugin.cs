@@ -68,7 +68,7 @@ Getting hit during a bind will result in the bearer's silk being scattered aroun
         }
 
         // ---------- Sprites: PNG load from disk for THIS item only (icon sprites only) ----------
-        static Sprite LoadSpriteFromPng_WWW(string fullPath, float ppu = 100f, Vector2? pivot01 = null)
+        static Sprite LoadSpriteFromPng(string fullPath, float ppu = 100f, Vector2? pivot01 = null)
         {
             try
             {
@@ -125,7 +125,7 @@ Getting hit during a bind will result in the bearer's silk being scattered aroun
             if (string.IsNullOrEmpty(dir)) return;
 
             string path = Path.Combine(dir, fileName);
-            var spr = LoadSpriteFromPng_WWW(path, ppu);
+            var spr = LoadSpriteFromPng(path, ppu);
             if (spr == null) return;
 
             // Apply to all likely private fields on ToolItemBasic

@@ -595,7 +595,7 @@ namespace BlueReaperTicker
         }
 
         // ---------- Icons & internal fields ----------
-        static Sprite LoadSpriteFromPng_WWW(string fullPath, float ppu = 100f, Vector2? pivot01 = null)
+        static Sprite LoadSpriteFromPng(string fullPath, float ppu = 100f, Vector2? pivot01 = null)
         {
             try
             {
@@ -641,7 +641,7 @@ namespace BlueReaperTicker
             if (string.IsNullOrEmpty(dir)) return;
 
             string path = Path.Combine(dir, fileName);
-            var sprite = LoadSpriteFromPng_WWW(path, ppu);
+            var sprite = LoadSpriteFromPng(path, ppu);
             if (sprite == null) return;
 
             // One image replaces all five slots, so the poison variants and popup icon look the

@@ -599,7 +599,7 @@ namespace FisherpinFollowerViaLab
         }
 
         // PNG loader (from disk, vanilla-proof)
-        static Sprite LoadSpriteFromPng_WWW(string fullPath, float ppu = 100f, Vector2? pivot01 = null)
+        static Sprite LoadSpriteFromPng(string fullPath, float ppu = 100f, Vector2? pivot01 = null)
         {
             try
             {
@@ -633,7 +633,7 @@ namespace FisherpinFollowerViaLab
 
             // Single static icon covers all states
             var fp = Path.Combine(modDir, fileName);
-            var sprite = LoadSpriteFromPng_WWW(fp, ppu: ppu, pivot01: null);
+            var sprite = LoadSpriteFromPng(fp, ppu: ppu, pivot01: null);
             if (sprite == null) return;
 
             // Apply to all icon states

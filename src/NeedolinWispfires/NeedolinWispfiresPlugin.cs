@@ -55,7 +55,7 @@ namespace NeedolinWispfires
         private static GameObject _wispPrefab = null;
 
         // ----------------- Tool icons loader -----------------
-        private static Sprite LoadSpriteFromPng_WWW(string fullPath, float ppu = 100f, Vector2? pivot01 = null)
+        private static Sprite LoadSpriteFromPng(string fullPath, float ppu = 100f, Vector2? pivot01 = null)
         {
             try
             {
@@ -88,7 +88,7 @@ namespace NeedolinWispfires
             try { baseDir = Path.GetDirectoryName(asmLoc); } catch { }
             if (string.IsNullOrEmpty(baseDir)) return;
             string fullPath = Path.Combine(baseDir, fileName);
-            Sprite custom = LoadSpriteFromPng_WWW(fullPath, ppu);
+            Sprite custom = LoadSpriteFromPng(fullPath, ppu);
             if (custom == null) { Log?.LogInfo($"[NeedolinWispfires] Custom icon not found or failed: {fullPath} (keeping template icons)."); return; }
             TrySetPrivateSpriteField(tib, "inventorySprite", custom);
             TrySetPrivateSpriteField(tib, "inventorySpritePoison", custom);

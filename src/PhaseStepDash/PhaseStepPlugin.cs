@@ -485,9 +485,9 @@ namespace PhaseStepDash
             if (_clonedTool == null) return;
 
             if (_iconNormal == null)
-                _iconNormal = LoadSpriteFromPng_WWW(Path.Combine(GetDllDir(), "phasestep_icon.png"));
+                _iconNormal = LoadSpriteFromPng(Path.Combine(GetDllDir(), "phasestep_icon.png"));
             if (_iconCharged == null)
-                _iconCharged = LoadSpriteFromPng_WWW(Path.Combine(GetDllDir(), "phasestep_icon_charged.png"));
+                _iconCharged = LoadSpriteFromPng(Path.Combine(GetDllDir(), "phasestep_icon_charged.png"));
 
             // Both sprites are loaded and cached on every call, but only the initial call applies
             // the normal icon. Later calls just fill the cache for TrySwapToolIcon.
@@ -526,7 +526,7 @@ namespace PhaseStepDash
             catch { return null; }
         }
 
-        private static Sprite LoadSpriteFromPng_WWW(string fullPath, float ppu = 100f, Vector2? pivot01 = null)
+        private static Sprite LoadSpriteFromPng(string fullPath, float ppu = 100f, Vector2? pivot01 = null)
         {
             try
             {

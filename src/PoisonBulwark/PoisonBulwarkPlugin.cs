@@ -528,7 +528,7 @@ namespace PoisonBulwark
         }
 
         // Load a PNG (single file) from disk
-        private static Sprite LoadSpriteFromPng_WWW(string fullPath, float ppu = 100f, Vector2? pivot01 = null)
+        private static Sprite LoadSpriteFromPng(string fullPath, float ppu = 100f, Vector2? pivot01 = null)
         {
             try
             {
@@ -578,7 +578,7 @@ namespace PoisonBulwark
             if (string.IsNullOrEmpty(dllDir)) return;
 
             string pngPath = Path.Combine(dllDir, fileName);
-            Sprite spr = LoadSpriteFromPng_WWW(pngPath, ppu);
+            Sprite spr = LoadSpriteFromPng(pngPath, ppu);
             if (spr == null) { Log?.LogInfo($"[PoisonBulwark] Custom icon not found or failed: {pngPath} (keeping template icons)."); return; }
 
             TrySetPrivateSpriteField(tib, "inventorySprite", spr);
