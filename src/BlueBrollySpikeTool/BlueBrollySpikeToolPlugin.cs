@@ -1,7 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.IO;              // 🔹 NEW: عشان قراءة ملفات الصورة
+using System.IO;              // عشان قراءة ملفات الصورة
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -140,8 +140,7 @@ When worn, horizontal attacks trail arcs of flame through the air.
             // therefore never stack watchers on the same hero.
             if (!hero.GetComponent<AttackWatcher>())
             {
-                var w = hero.AddComponent<AttackWatcher>();
-                w.Init(isEquippedLazy: IsToolEquippedLazy, prefabGetter: ResolveSpikePrefab);
+                hero.AddComponent<AttackWatcher>().Init(isEquippedLazy: IsToolEquippedLazy, prefabGetter: ResolveSpikePrefab);
             }
         }
 
@@ -243,7 +242,7 @@ When worn, horizontal attacks trail arcs of flame through the air.
                     CopySpriteField(_cloneBasic, _templateBasic, "hudSpritePoison");
                     CopySpriteField(_cloneBasic, _templateBasic, "popupIconOverride");
 
-                    // NEW: replace icons from a single PNG if present
+                    // replace icons from a single PNG if present
                     TrySwapIconsFromDisk_SinglePng(_cloneBasic, "brolly_spike_icon.png", 100f);
                 }
 
@@ -356,7 +355,7 @@ When worn, horizontal attacks trail arcs of flame through the air.
             }
         }
 
-        // ============================== Visual overrides (as before) ==============================
+        // ============================== Visual overrides ==============================
         private static void ApplyTextOverridesForClone(ToolItem clone)
         {
             if (!clone) return;
@@ -480,8 +479,7 @@ When worn, horizontal attacks trail arcs of flame through the air.
 
         private static void CopySpriteField(object dst, object src, string field)
         {
-            var t = dst.GetType();
-            var f = t.GetField(field, BindingFlags.Instance | BindingFlags.NonPublic);
+            var f = dst.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic);
             if (f == null || f.FieldType != typeof(Sprite)) return;
 
             try
@@ -541,7 +539,7 @@ When worn, horizontal attacks trail arcs of flame through the air.
         }
 
         // ------------------------------------------------------------
-        // 🔹 NEW: Disk PNG → Sprite (single file) + swap for 5 fields
+        // Disk PNG → Sprite (single file) + swap for 5 fields
         // ------------------------------------------------------------
         private static Sprite LoadSpriteFromPng(string fullPath, float ppu = 100f, Vector2? pivot01 = default)
         {
@@ -793,8 +791,7 @@ When worn, horizontal attacks trail arcs of flame through the air.
                 {
                     try
                     {
-                        var ps = parts[i];
-                        var main = ps.main;
+                        var main = parts[i].main;
                         main.startColor = new ParticleSystem.MinMaxGradient(tint);
                     }
                     catch { }
@@ -912,8 +909,7 @@ When worn, horizontal attacks trail arcs of flame through the air.
             {
                 try
                 {
-                    var f = spike.AddComponent<FollowHeroLock>();
-                    f.Init(hero, lockedOffset);
+                    spike.AddComponent<FollowHeroLock>().Init(hero, lockedOffset);
                 }
                 catch { }
             }
