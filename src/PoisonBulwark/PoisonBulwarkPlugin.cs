@@ -501,8 +501,7 @@ namespace PoisonBulwark
         // ---------- Reflection helpers (icons & flags) ----------
         private static void CopySpriteField(object dst, object src, string field)
         {
-            var tBasic = dst.GetType();
-            var f = tBasic.GetField(field, BindingFlags.NonPublic | BindingFlags.Instance);
+            var f = dst.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance);
             if (f == null || f.FieldType != typeof(Sprite)) return;
             try
             {
@@ -560,8 +559,7 @@ namespace PoisonBulwark
         private static void TrySetPrivateSpriteField(object obj, string field, Sprite value)
         {
             if (obj == null || value == null) return;
-            var t = obj.GetType();
-            var f = t.GetField(field, BindingFlags.NonPublic | BindingFlags.Instance);
+            var f = obj.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance);
             if (f != null && f.FieldType == typeof(Sprite))
             {
                 try { f.SetValue(obj, value); }
