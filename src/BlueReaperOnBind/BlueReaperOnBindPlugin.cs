@@ -117,8 +117,7 @@ Getting hit during a bind will result in the bearer's silk being scattered aroun
             string dir = null;
             try
             {
-                string asmLoc = Assembly.GetExecutingAssembly().Location;
-                dir = Path.GetDirectoryName(asmLoc);
+                dir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             }
             catch { }
 

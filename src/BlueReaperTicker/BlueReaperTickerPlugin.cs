@@ -560,13 +560,13 @@ namespace BlueReaperTicker
         {
             try
             {
-                var send1 = typeof(ToolItemManager).GetMethod("SendEquippedChangedEvent",
+                var sendMethod = typeof(ToolItemManager).GetMethod("SendEquippedChangedEvent",
                                 BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Public, null, new[] { typeof(bool) }, null)
                          ?? typeof(ToolItemManager).GetMethod("SendEquippedChangedEvent",
                                 BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Public);
                 // Passes the flag only when the found overload takes one parameter; a
                 // parameterless overload is invoked with no arguments.
-                send1?.Invoke(null, send1.GetParameters().Length == 1 ? new object[] { v } : null);
+                sendMethod?.Invoke(null, sendMethod.GetParameters().Length == 1 ? new object[] { v } : null);
             }
             catch { /* no-op */ }
         }
@@ -662,7 +662,7 @@ namespace BlueReaperTicker
             float _interval;
             bool _unscaled;
             float _spawnRadius;
-            float _y;
+            float _yOffset;
 
             // runtime
             float _timer;
@@ -687,7 +687,7 @@ namespace BlueReaperTicker
                 _interval = Mathf.Max(0.25f, interval);
                 _unscaled = useUnscaledTime;
                 _spawnRadius = Mathf.Max(0f, spawnRadius);
-                _y = yOffset;
+                _yOffset = yOffset;
                 // Starting at the full interval means the first orbs appear one interval after
                 // equipping, not immediately.
                 _timer = _interval;
@@ -727,7 +727,7 @@ namespace BlueReaperTicker
 
                     // Only x and y are offset; z keeps the hero's depth so orbs stay on the
                     // gameplay plane, lifted by the y offset (0.25).
-                    Vector3 pos = basePos + new Vector3(off.x, off.y + _y, 0f);
+                    Vector3 pos = basePos + new Vector3(off.x, off.y + _yOffset, 0f);
 
                     try
                     {
