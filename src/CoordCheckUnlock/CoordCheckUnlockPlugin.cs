@@ -306,8 +306,7 @@ namespace CoordCheckUnlock
                     // as fallback: try to find any UnityEngine.Object whose type is exactly t
                     if (instance == null)
                     {
-                        var objs = Resources.FindObjectsOfTypeAll<UnityEngine.Object>();
-                        foreach (var o in objs) if (o != null && o.GetType() == t) { instance = o; break; }
+                        foreach (var o in Resources.FindObjectsOfTypeAll<UnityEngine.Object>()) if (o != null && o.GetType() == t) { instance = o; break; }
                     }
 
                     if (instance == null)
@@ -434,16 +433,16 @@ namespace CoordCheckUnlock
             }
         }
 
-        private static string _fallbackSortingLayer;
+        private static string _cachedSortingLayer;
         /// <summary>
         /// The result is cached for the process lifetime, including the "Default" fallback, so a
         /// layer that only appears later is never picked up.
         /// </summary>
         private static string GetSafeSortingLayer()
         {
-            if (!string.IsNullOrEmpty(_fallbackSortingLayer)) return _fallbackSortingLayer;
-            try { foreach (var l in SortingLayer.layers) if (l.name == Effect.SortingLayer) return _fallbackSortingLayer = l.name; } catch { }
-            return _fallbackSortingLayer = "Default";
+            if (!string.IsNullOrEmpty(_cachedSortingLayer)) return _cachedSortingLayer;
+            try { foreach (var l in SortingLayer.layers) if (l.name == Effect.SortingLayer) return _cachedSortingLayer = l.name; } catch { }
+            return _cachedSortingLayer = "Default";
         }
 
         private static Material _spriteMat;
@@ -482,8 +481,7 @@ namespace CoordCheckUnlock
                     // Squaring-like falloff: at r=0.5, alpha is about 0.5^2.2 ≈ 0.22, which gives
                     // byte 55.
                     float a = Mathf.Pow(Mathf.Clamp01(1f - r), 2.2f);
-                    byte A = (byte)(255f * a);
-                    pixels[yy * 64 + xx] = new Color32(255, 255, 255, A);
+                    pixels[yy * 64 + xx] = new Color32(255, 255, 255, (byte)(255f * a));
                 }
             }
 
@@ -544,8 +542,7 @@ namespace CoordCheckUnlock
             bool any = false;
             try
             {
-                var asms = AppDomain.CurrentDomain.GetAssemblies();
-                foreach (var asm in asms)
+                foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
                 {
                     Type[] types;
                     try { types = asm.GetTypes(); } catch { continue; }
