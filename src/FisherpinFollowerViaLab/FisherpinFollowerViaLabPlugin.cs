@@ -378,7 +378,6 @@ namespace FisherpinFollowerViaLab
                     CopySpriteField(_cloneBasic, _templateBasic, "hudSpritePoison");
                     CopySpriteField(_cloneBasic, _templateBasic, "popupIconOverride");
 
-                    // ... after CopySpriteField(...) calls
                     TrySwapIconsFromDisk_SinglePng(_cloneBasic, "fisherpin_follower_icon.png", ppu: 100f);
                 }
 
@@ -465,7 +464,7 @@ namespace FisherpinFollowerViaLab
             if (typeGetter != null)
                 _textPatchHarmony.Patch(
                     original: typeGetter,
-                    postfix: new HarmonyMethod(typeof(FisherpinFollowerViaLabPlugin), nameof(Postfix_Type_Blue))
+                    postfix: new HarmonyMethod(typeof(FisherpinFollowerViaLabPlugin), nameof(Postfix_Type_Skill))
                 );
         }
 
@@ -484,7 +483,7 @@ namespace FisherpinFollowerViaLab
             if (!IsOurClone(__instance)) return;
             __result = ToolDisplay.StartsWith("@@") ? ToolDisplay.Substring(2) : ToolDisplay;
         }
-        static void Postfix_Type_Blue(object __instance, ref ToolItemType __result)
+        static void Postfix_Type_Skill(object __instance, ref ToolItemType __result)
         {
             if (!IsOurClone(__instance)) return;
             __result = _forcedTypeForClone;
@@ -506,13 +505,13 @@ namespace FisherpinFollowerViaLab
                 var implicitOp = lsType.GetMethod("op_Implicit", BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(string) }, null);
                 if (implicitOp != null) { result = (LocalisedString)implicitOp.Invoke(null, new object[] { raw }); return true; }
 
-                var c2 = lsType.GetConstructor(new[] { typeof(string), typeof(string) });
-                if (c2 != null) { result = (LocalisedString)c2.Invoke(new object[] { "", raw }); return true; }
+                var twoStringCtor = lsType.GetConstructor(new[] { typeof(string), typeof(string) });
+                if (twoStringCtor != null) { result = (LocalisedString)twoStringCtor.Invoke(new object[] { "", raw }); return true; }
 
-                var c0 = lsType.GetConstructor(Type.EmptyTypes);
-                if (c0 != null)
+                var defaultCtor = lsType.GetConstructor(Type.EmptyTypes);
+                if (defaultCtor != null)
                 {
-                    var obj = c0.Invoke(null);
+                    var obj = defaultCtor.Invoke(null);
                     var keyF = lsType.GetField("Key", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
                     var sheetF = lsType.GetField("Sheet", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
                     if (keyF != null) keyF.SetValue(obj, raw);
@@ -1010,8 +1009,7 @@ namespace FisherpinFollowerViaLab
             try { if (HeroController.instance) return HeroController.instance.gameObject; } catch { }
             var hero = GameObject.FindWithTag("Player");
             if (hero) return hero;
-            var obj = GameObject.Find("Hornet") ?? GameObject.Find("Hero") ?? GameObject.Find("Player");
-            return obj;
+            return GameObject.Find("Hornet") ?? GameObject.Find("Hero") ?? GameObject.Find("Player");
         }
 
         static readonly List<IdlePin> _idles = new List<IdlePin>(3);
@@ -1145,8 +1143,8 @@ namespace FisherpinFollowerViaLab
                 idle.slot = slot;
                 idle.faceTilt = Layouts[slot].tilt;
 
-                var hf = go.AddComponent<HoverFollow>();   // ← CREATE IT
-                idle.hf = hf;                              // ← WIRE IT TO THE PIN
+                var hf = go.AddComponent<HoverFollow>();
+                idle.hf = hf;
                 hf.lateralOffset = Layouts[slot].lateral;
                 hf.heightAboveHead = Layouts[slot].height;
                 hf.hoverAmplitude = Layouts[slot].bobAmp;
@@ -1417,7 +1415,7 @@ namespace FisherpinFollowerViaLab
                 if (!IsToolEquippedLazy()) break;
 
                 Vector2 desired = ReadAimDirFallbackFacing(facing);
-                heading = Vector3.RotateTowards(heading, (Vector3)desired, STEER_RATE * Time.unscaledDeltaTime, 999f).normalized;
+                heading = Vector3.RotateTowards(heading, desired, STEER_RATE * Time.unscaledDeltaTime, 999f).normalized;
 
                 Vector2 v = heading * spd;
                 try { rb.velocity = v; } catch { yield break; }
@@ -1561,11 +1559,11 @@ namespace FisherpinFollowerViaLab
                     var cs = hc.GetType().GetField("cState", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(hc);
                     if (cs != null)
                     {
-                        var fr = cs.GetType().GetField("facingRight", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                        if (fr != null && fr.FieldType == typeof(bool)) return ((bool)fr.GetValue(cs)) ? 1 : -1;
+                        var stateFacingField = cs.GetType().GetField("facingRight", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                        if (stateFacingField != null && stateFacingField.FieldType == typeof(bool)) return ((bool)stateFacingField.GetValue(cs)) ? 1 : -1;
                     }
-                    var fr2 = hc.GetType().GetField("facingRight", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                    if (fr2 != null && fr2.FieldType == typeof(bool)) return ((bool)fr2.GetValue(hc)) ? 1 : -1;
+                    var hcFacingField = hc.GetType().GetField("facingRight", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                    if (hcFacingField != null && hcFacingField.FieldType == typeof(bool)) return ((bool)hcFacingField.GetValue(hc)) ? 1 : -1;
                 }
             }
             catch { }

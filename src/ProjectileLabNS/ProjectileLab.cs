@@ -115,8 +115,7 @@ namespace ProjectileLabNS
         {
             var tagged = GameObject.FindWithTag("Player");
             if (tagged) return tagged;
-            var guess = GameObject.Find("Hero") ?? GameObject.Find("Player");
-            return guess;
+            return GameObject.Find("Hero") ?? GameObject.Find("Player");
         }
 
         // Small follower that keeps the object on the hero
