@@ -400,7 +400,7 @@ namespace NeedolinWispfires
                 // The `HealthManager` on the attached rigidbody's object is preferred, because the
                 // hit collider can sit on a child object. The collider's own object is checked
                 // second.
-                if (rb != null) { HealthManager hm0 = rb.GetComponent<HealthManager>(); if (hm0 != null) return hm0; }
+                if (rb != null) { HealthManager hm = rb.GetComponent<HealthManager>(); if (hm != null) return hm; }
                 return col.GetComponent<HealthManager>();
             }
 
@@ -462,11 +462,11 @@ namespace NeedolinWispfires
             try
             {
                 object fsm = pfsm.GetType().GetProperty("FsmVariables")?.GetValue(pfsm, null); if (fsm == null) return;
-                var tV = fsm.GetType().GetMethod("FindFsmVector3");
+                var getVec3 = fsm.GetType().GetMethod("FindFsmVector3");
                 var getGO = fsm.GetType().GetMethod("FindFsmGameObject");
                 object sp = getGO?.Invoke(fsm, new object[] { FsmVar_Spawner }); sp?.GetType().GetProperty("Value")?.SetValue(sp, spawner, null);
                 object tg = getGO?.Invoke(fsm, new object[] { FsmVar_Target }); tg?.GetType().GetProperty("Value")?.SetValue(tg, target, null);
-                object pos = tV?.Invoke(fsm, new object[] { FsmVar_TargetPos }); pos?.GetType().GetProperty("Value")?.SetValue(pos, targetPos, null);
+                object pos = getVec3?.Invoke(fsm, new object[] { FsmVar_TargetPos }); pos?.GetType().GetProperty("Value")?.SetValue(pos, targetPos, null);
                 Log?.LogInfo("[NeedolinWispfires] FSM vars set via reflection.");
             }
             catch { }
@@ -517,8 +517,7 @@ namespace NeedolinWispfires
 
                 for (int i = 0; i < allWisps.Length; i++)
                 {
-                    Component comp = (Component)allWisps[i];
-                    GameObject go = comp.gameObject;
+                    GameObject go = ((Component)allWisps[i]).gameObject;
                     // An object whose scene is invalid is an asset, not a scene instance. Using it
                     // as the template avoids cloning something that a scene unload destroys.
                     if (!go.scene.IsValid())
