@@ -104,7 +104,7 @@ namespace PhaseStepDash
             while ((object)PlayerData.instance == null)
                 yield return null;
 
-            // Ensure some visible crest is current (use the requested API)
+            // Ensure some visible crest is current
             if (string.IsNullOrEmpty(PlayerData.instance.CurrentCrestID))
             {
                 var crest = ToolItemManager.GetAllCrests()?.FirstOrDefault(c => c != null && c.IsVisible) as ToolCrest;
@@ -561,8 +561,7 @@ namespace PhaseStepDash
         private static void TrySetPrivateSpriteField(object obj, string field, Sprite value)
         {
             if (obj == null || value == null) return;
-            var t = obj.GetType();
-            var fi = t.GetField(field, BindingFlags.Instance | BindingFlags.NonPublic);
+            var fi = obj.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic);
             if (fi != null && fi.FieldType == typeof(Sprite))
             {
                 try { fi.SetValue(obj, value); }
@@ -639,8 +638,7 @@ namespace PhaseStepDash
                 string[] names = new[] { "chantdrums.wav", "chantdrums.ogg", "chantdrums.mp3" };
                 foreach (var n in names)
                 {
-                    var p = Path.Combine(pluginDir, n);
-                    var c = LoadClip(log, p);
+                    var c = LoadClip(log, Path.Combine(pluginDir, n));
                     if (c != null) { ChantDrumsClip = c; break; }
                 }
 
@@ -662,8 +660,7 @@ namespace PhaseStepDash
                     // thread for that whole time.
                     while (!op.isDone) { /* spin-locked load (startup only) */ }
                     if (req.isNetworkError || req.isHttpError) { log?.LogWarning($"[PhaseStep] chantdrums load failed: {req.error}"); return null; }
-                    var clip = DownloadHandlerAudioClip.GetContent(req);
-                    return clip;
+                    return DownloadHandlerAudioClip.GetContent(req);
                 }
                 catch (Exception e) { log?.LogWarning($"[PhaseStep] chantdrums exception: {e.Message}"); return null; }
             }
@@ -842,7 +839,7 @@ namespace PhaseStepDash
             // Reflection helpers for HeroController.playerData (currency)
             private FieldInfo _fiPlayerData;
             private object _playerData;
-            private FieldInfo[] _cstateBoolFields;
+            private FieldInfo[] _cstateFields;
 
             private const bool PROBE_LOG = true; // Track HeroController things
 
@@ -945,12 +942,12 @@ namespace PhaseStepDash
                 {
                     var cs = hc.cState;
                     var t = cs.GetType();
-                    if (_cstateBoolFields == null)
-                        _cstateBoolFields = t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                    if (_cstateFields == null)
+                        _cstateFields = t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
 
-                    for (int i = 0; i < _cstateBoolFields.Length; i++)
+                    for (int i = 0; i < _cstateFields.Length; i++)
                     {
-                        var fi = _cstateBoolFields[i];
+                        var fi = _cstateFields[i];
                         if (fi.FieldType != typeof(bool)) continue;
                         var low = fi.Name.ToLowerInvariant();
                         // Any true bool on cState whose name contains "bind" or "focus" counts as
@@ -1306,7 +1303,7 @@ namespace PhaseStepDash
                 MakeHeroInvisible(false);
 
                 // Small grace to leave dash i-frames briefly and avoid a zero-iframe window
-                _restoreInvulnAt = Time.time + 0.10f;
+                _restoreInvulnAt = Time.time + INVULN_EXTRA_GRACE;
             }
 
             // Probe the game’s base dash duration from either properties or fields:
@@ -1465,8 +1462,7 @@ namespace PhaseStepDash
                 {
                     HeroController hc = HeroController.instance;
                     if (hc == null) return;
-                    Type t = hc.GetType();
-                    FieldInfo invincibleField = t.GetField("invincible", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                    FieldInfo invincibleField = hc.GetType().GetField("invincible", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                     // Both the controller's flag and the cState flag are set when present. Either
                     // may be missing without error.
                     if (invincibleField != null) invincibleField.SetValue(hc, on);
@@ -1845,8 +1841,7 @@ namespace PhaseStepDash
                         {
                             var o = objs[j];
                             if (!o) continue;
-                            var name = o.name.ToLowerInvariant();
-                            if (name.Contains(target))
+                            if (o.name.ToLowerInvariant().Contains(target))
                             {
                                 chosen = o.name; // which candidate key actually hit
                                 return o;
@@ -1882,11 +1877,11 @@ namespace PhaseStepDash
                         var val = fi.GetValue(hc) as GameObject;
                         // A destroyed object fails the Unity bool check, and the next candidate is
                         // tried.
-                        if (val && val) return val;
+                        if (val) return val;
 
                         // In some builds the field might be a Component; support it:
                         var comp = fi.GetValue(hc) as Component;
-                        if (comp && comp) return comp.gameObject;
+                        if (comp) return comp.gameObject;
                     }
 
                     // Try properties too
@@ -1894,10 +1889,10 @@ namespace PhaseStepDash
                     if (pi != null && pi.CanRead)
                     {
                         var val = pi.GetValue(hc, null) as GameObject;
-                        if (val && val) return val;
+                        if (val) return val;
 
                         var comp = pi.GetValue(hc, null) as Component;
-                        if (comp && comp) return comp.gameObject;
+                        if (comp) return comp.gameObject;
                     }
                 }
 
