@@ -392,12 +392,12 @@ namespace WispTester
 
                 if (useFire)
                 {
-                    var firePublic = wfl.GetType().GetMethod("Fire", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                    if (firePublic != null)
+                    var fireMethod = wfl.GetType().GetMethod("Fire", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                    if (fireMethod != null)
                     {
                         // Exceptions thrown by Fire are swallowed, so one failing wisp does not
                         // stop the rest of the batch.
-                        try { firePublic.Invoke(wfl, null); }
+                        try { fireMethod.Invoke(wfl, null); }
                         catch { /* ignore */ }
                     }
                 }
@@ -522,14 +522,14 @@ namespace WispTester
         // FSM var helpers
         private static void TrySetFsm(GameObject go, GameObject spawner, GameObject target, Vector3 targetPos)
         {
-            var fsmType = go.GetComponent("PlayMakerFSM");
-            if (fsmType == null) return;
+            var fsm = go.GetComponent("PlayMakerFSM");
+            if (fsm == null) return;
 
             try
             {
                 // All access goes through reflection and string names; any missing variable is
                 // skipped.
-                var vars = fsmType.GetType().GetProperty("FsmVariables")?.GetValue(fsmType, null);
+                var vars = fsm.GetType().GetProperty("FsmVariables")?.GetValue(fsm, null);
                 if (vars == null) return;
 
                 var findGO = vars.GetType().GetMethod("FindFsmGameObject");
@@ -597,8 +597,7 @@ namespace WispTester
                 float phase = i * 0.8f;
                 float bob = Mathf.Sin(t + phase) * miniBobAmplitude;
 
-                Vector3 worldPos = _miniAnchor + new Vector3(x, miniHoverHeight + bob, -0.01f);
-                lr.transform.position = worldPos;
+                lr.transform.position = _miniAnchor + new Vector3(x, miniHoverHeight + bob, -0.01f);
             }
         }
 
@@ -608,8 +607,7 @@ namespace WispTester
             // The pool only grows. Extra renderers are switched off and kept for reuse.
             while (_miniPool.Count < count)
             {
-                var lr = CreateMiniCircleRenderer($"miniCircle_{_miniPool.Count}");
-                _miniPool.Add(lr);
+                _miniPool.Add(CreateMiniCircleRenderer($"miniCircle_{_miniPool.Count}"));
             }
             for (int i = count; i < _miniPool.Count; i++)
                 _miniPool[i].gameObject.SetActive(false);

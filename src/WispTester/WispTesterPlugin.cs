@@ -66,7 +66,7 @@ namespace WispTester
         // ---------------------- DAMAGE HOOK ----------------------
         private static class DamageHooker
         {
-            private static Harmony _h;
+            private static Harmony _harmony;
             private static bool _patched;
 
             internal static void EnsurePatched(ManualLogSource log)
@@ -74,7 +74,7 @@ namespace WispTester
                 // A failed attempt leaves _patched false, so a later call tries again with a new
                 // Harmony instance.
                 if (_patched) return;
-                _h = new Harmony("com.calretec.wisptester.damage");
+                _harmony = new Harmony("com.calretec.wisptester.damage");
 
                 var heroType = AccessTools.TypeByName("HeroController");
                 if (heroType == null)
@@ -94,7 +94,7 @@ namespace WispTester
 
                     // Passes no argument types, so the lookup is ambiguous if a name has
                     // overloads.
-                    _h.Patch(m,
+                    _harmony.Patch(m,
                         postfix: new HarmonyMethod(typeof(WispTesterPlugin.DamageHooker), nameof(Post_HeroDamaged)));
                     count++;
                 }
@@ -112,7 +112,7 @@ namespace WispTester
 
             internal static void Unpatch()
             {
-                try { _h?.UnpatchSelf(); } catch { }
+                try { _harmony?.UnpatchSelf(); } catch { }
                 // Resets even if unpatching threw, so the next enable patches again.
                 _patched = false;
             }
